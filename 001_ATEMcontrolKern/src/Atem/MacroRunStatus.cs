@@ -1,0 +1,21 @@
+using System;
+
+namespace ATEMcontrol.Kern.Atem;
+
+/// <summary>
+/// Laufzustand der globalen Macro-Engine.
+/// </summary>
+public sealed record MacroRunStatus
+{
+    /// <summary>True, solange irgendein Macro läuft.</summary>
+    public required bool IsRunning { get; init; }
+
+    /// <summary>True, wenn die Engine auf eine Bestätigung durch den Benutzer wartet.</summary>
+    public required bool IsWaitingForUser { get; init; }
+
+    /// <summary>True, wenn das laufende Macro im Loop-Modus ist.</summary>
+    public required bool IsLooping { get; init; }
+
+    /// <summary>Index des aktuell laufenden Macros.</summary>
+    public required uint RunningIndex { get; init; }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace ATEMcontrol.App.Views
+{
+  /// <summary>
+  /// Code-behind for the main window; the tile layout and bindings live in the XAML markup.
+  /// </summary>
+  public class HauptFenster : Window
+  {
+  }
+}
