@@ -253,11 +253,8 @@ public sealed class AtemAttrappe : IAtemClient
     /// <summary>Der Stand zu diesem Zeitpunkt — aus der Uhr, so wie der Mischer die Zeit selbst misst.</summary>
     private StreamingStatus StreamStatusJetzt()
     {
-        // "with { }" makes a copy, so setting DurationSeconds does not change the stored
-        // _streamStatus.
-        var s = _streamStatus with { };
-        s.DurationSeconds = _streamBeginn is { } b ? Gelaufen(b) : 0;
-        return s;
+        // "with" makes a copy, so the stored _streamStatus keeps its DurationSeconds.
+        return _streamStatus with { DurationSeconds = _streamBeginn is { } b ? Gelaufen(b) : 0 };
     }
 
     private RecordingStatus AufnahmeStatusJetzt()
@@ -577,7 +574,7 @@ public sealed class AtemAttrappe : IAtemClient
 
     public Task SetMultiviewWindowSafeAreaTypeAsync(
         int multiviewIndex, int windowIndex, Bildrandmarkierung markierung) =>
-        AmFenster(multiviewIndex, windowIndex, fenster => markierung == Bildrandmarkierung.Keine
+        AmFenster(multiviewIndex, windowIndex, fenster => markierung == Bildrandmarkierung.Aus
             ? fenster with { ZeigtBildrandmarkierungen = false }
             : fenster with { ZeigtBildrandmarkierungen = true, Markierung = markierung });
 

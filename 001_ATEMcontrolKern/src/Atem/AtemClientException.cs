@@ -1,8 +1,6 @@
 using System.Runtime.InteropServices;
 
-using ATEMcontrol.Kern.Konfiguration;
 using ATEMcontrol.Kern.Modelle;
-using ATEMcontrol.Kern.Netz;
 
 namespace ATEMcontrol.Kern.Atem;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Versioning;
-using ABC;
 using Microsoft.Win32;
 
 namespace ATEMcontrol.Kern.Atem;

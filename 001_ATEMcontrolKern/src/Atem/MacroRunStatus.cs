@@ -8,14 +8,14 @@ namespace ATEMcontrol.Kern.Atem;
 public sealed record MacroRunStatus
 {
     /// <summary>True, solange irgendein Macro läuft.</summary>
-    public required bool IsRunning { get; init; }
+    public bool IsRunning { get; init; }
 
     /// <summary>True, wenn die Engine auf eine Bestätigung durch den Benutzer wartet.</summary>
-    public required bool IsWaitingForUser { get; init; }
+    public bool IsWaitingForUser { get; init; }
 
     /// <summary>True, wenn das laufende Macro im Loop-Modus ist.</summary>
-    public required bool IsLooping { get; init; }
+    public bool IsLooping { get; init; }
 
     /// <summary>Index des aktuell laufenden Macros.</summary>
-    public required uint RunningIndex { get; init; }
+    public uint RunningIndex { get; init; }
 }

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using ABC;
 
 namespace ATEMcontrol.Kern.Atem;
 

@@ -1,9 +1,17 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using ABC;
 
 namespace ATEMcontrol.Kern.Atem;
+
+/// <summary>
+/// Rückgabewerte der Rückrufe an das Anschlusspaket.
+/// </summary>
+internal static class RueckrufFenster
+{
+    /// <summary>Der Aufruf ist gelungen.</summary>
+    public const int S_OK = 0;
+}
 
 /// <summary>
 /// Rückrufe für Sperren und Übertragungen: das Gegenstück setzt ein

@@ -8,17 +8,17 @@ namespace ATEMcontrol.Kern.Atem;
 public sealed record SuperSourceState
 {
     /// <summary>SuperSource-Index.</summary>
-    public required int Index { get; init; }
+    public int Index { get; init; }
 
     /// <summary>Art ID (interne Input-ID des Art-Inputs).</summary>
-    public required long InputId { get; init; }
+    public long InputId { get; init; }
 
     /// <summary>Art Fill ID (interne Input-ID des Fill-Inputs).</summary>
-    public required long FillInputId { get; init; }
+    public long FillInputId { get; init; }
 
     /// <summary>True, wenn die Art im Vordergrund liegt, nicht unter den Boxen.</summary>
-    public required bool ArtIsForeground { get; init; }
+    public bool ArtIsForeground { get; init; }
 
     /// <summary>Alle Boxen in Pool-Reihenfolge (Box 1 = Index 0).</summary>
-    public required IReadOnlyList<SuperSourceBoxState> Boxes { get; init; } = System.Array.Empty<SuperSourceBoxState>();
+    public IReadOnlyList<SuperSourceBoxState> Boxes { get; init; } = System.Array.Empty<SuperSourceBoxState>();
 }

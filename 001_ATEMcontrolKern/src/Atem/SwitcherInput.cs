@@ -22,11 +22,11 @@ public sealed record SwitcherInput
     /// Eingang ist aktuell am Program-Ausgang.
     /// Plain data vom Switcher – Fusion passiert in der Tally-Schicht.
     /// </summary>
-    public required bool IsProgramTallied { get; init; }
+    public bool IsProgramTallied { get; init; }
 
     /// <summary>
     /// Eingang ist aktuell am Preview-Ausgang.
     /// Plain data vom Switcher – Fusion passiert in der Tally-Schicht.
     /// </summary>
-    public required bool IsPreviewTallied { get; init; }
+    public bool IsPreviewTallied { get; init; }
 }

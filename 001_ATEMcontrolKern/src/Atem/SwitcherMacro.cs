@@ -23,5 +23,5 @@ public sealed record SwitcherMacro
     /// True, wenn das Macro Ops enthält, die nicht als Command
     /// deserialisiert werden.
     /// </summary>
-    public required bool HasUnsupportedOps { get; init; }
+    public bool HasUnsupportedOps { get; init; }
 }

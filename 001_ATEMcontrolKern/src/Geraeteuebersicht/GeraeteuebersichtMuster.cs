@@ -3,7 +3,18 @@ namespace ATEMcontrol.Kern.Geraeteuebersicht;
 using System;
 using System.Collections.Generic;
 using ATEMcontrol.Kern.Atem;
+using ATEMcontrol.Kern.HyperDeck;
+using ATEMcontrol.Kern.Panel;
 using ATEMcontrol.Kern.Videohub;
+
+/// <summary>
+/// Wie der Inhalt einer Spalte ausgerichtet wird.
+/// </summary>
+public enum UebersichtAusrichtung
+{
+    Links,
+    Rechts,
+}
 
 /// <summary>
 /// Eine Spalte einer Tabelle der Geräteübersicht.
@@ -65,3 +76,40 @@ public sealed record VideohubAngaben(
     bool Simulator,
     bool Verbunden,
     VideohubSnapshot Stand);
+
+/// <summary>
+/// Die Angaben eines Smart-Control-Panels.
+/// </summary>
+public sealed record PanelAngaben(
+    string Name,
+    string Adresse,
+    bool Simulator,
+    bool Verbunden,
+    PanelSnapshot? Stand);
+
+/// <summary>
+/// Die Angaben eines HyperDeck-Recorders.
+/// </summary>
+public sealed record HyperDeckAngaben(
+    string Name,
+    string Kuerzel,
+    bool Simulator,
+    bool Verbunden,
+    HyperDeckSnapshot? Stand);
+
+/// <summary>
+/// Alles, woraus die Übersicht gebaut wird: die Geräte und der Anlass.
+/// </summary>
+public sealed record UebersichtEingabe(
+    DateTime Erstellt,
+    IReadOnlyList<AtemAngaben> Atems,
+    IReadOnlyList<VideohubAngaben> Videohubs,
+    IReadOnlyList<PanelAngaben> Panels,
+    IReadOnlyList<HyperDeckAngaben> HyperDecks,
+    string Anlass)
+{
+    /// <summary>
+    /// Ob überhaupt ein Gerät angelegt ist.
+    /// </summary>
+    public bool HatGeraete => Atems.Count > 0 || Videohubs.Count > 0 || Panels.Count > 0 || HyperDecks.Count > 0;
+}

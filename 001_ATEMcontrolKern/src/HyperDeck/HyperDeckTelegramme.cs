@@ -2,16 +2,6 @@ using ATEMcontrol.Kern.Modelle;
 
 namespace ATEMcontrol.Kern.HyperDeck;
 
-/// <summary>Das Dateisystem einer Platte im HyperDeck.</summary>
-public enum HyperDeckFileSystem
-{
-    /// <summary>exFAT — die Wahl für Windows- und Mac-Geräte.</summary>
-    ExFat,
-
-    /// <summary>HFS+ — für Mac-Rechner.</summary>
-    HfsPlus,
-}
-
 /// <summary>Die Bezeichnungen des HyperDecks für das Dateisystem.</summary>
 public static class HyperDeckFileSystemExtensions
 {
@@ -143,27 +133,3 @@ public static class HyperDeckCommandEncoder
     /// </summary>
     private static string JaNein(bool wert) => wert ? "true" : "false";
 }
-
-/// <summary>
-/// Das Gerät, wie es der HyperDeck meldet: die Bezeichnung, das Protokoll, die Kanäle und
-/// die Plattenplätze.
-/// </summary>
-/// <param name="ModelName">Die Bezeichnung des Geräts.</param>
-/// <param name="NameSetByUser">*wahr*, wenn der Nutzer das Etikett selbst vergeben hat.</param>
-/// <param name="ProtocolVersion">Die Protokollnummer aus der `device info`.</param>
-/// <param name="ModelId">Die Modell-Kennung (`model`), sofern gemeldet.</param>
-/// <param name="SoftwareVersion">Die Firmware des Geräts (`software version`), sofern gemeldet.</param>
-/// <param name="VideoInputCount">Die Eingänge, die der HyperDeck aufnehmen kann.</param>
-/// <param name="AudioInputCount">Die Tonkanäle.</param>
-/// <param name="SlotCount">Wie viele Plattenplätze das Gerät hat.</param>
-/// <param name="MassStorageClients">Wie viele verbundene Rechner die Platten einhängen, sofern bekannt.</param>
-public sealed record HyperDeckDevice(
-    string ModelName,
-    bool NameSetByUser,
-    string ProtocolVersion,
-    string? ModelId,
-    string? SoftwareVersion,
-    int VideoInputCount,
-    int AudioInputCount,
-    int SlotCount,
-    int? MassStorageClients = null);

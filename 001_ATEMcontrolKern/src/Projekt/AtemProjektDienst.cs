@@ -52,8 +52,8 @@ public static class AtemProjektDienst
             // Inputs must exist on every device, so an unavailable-feature error is passed on to
             // the caller rather than treated as absent.
             var gelesen = await Gelesen(client.FetchInputsAsync);
-            // Every read input is stored with istExtern set to true.
-            eingaenge = gelesen.Select(e => ProjektEingang.AusSwitcherInput(e, istExtern: true)).ToList();
+            // Every read input is stored with signalDa set to true.
+            eingaenge = gelesen.Select(e => ProjektEingang.AusSwitcherInput(e, signalDa: true)).ToList();
         }
         IReadOnlyList<ProjektMultiview>? multiviews = null;
         if (gewaehlt.Contains(AtemProjektBereich.Multiview))

@@ -65,7 +65,7 @@ public sealed class SimulierterAtem : IAtemClient, IAsyncDisposable
     /// </summary>
     public sealed record ArbeitsStand
     {
-        public AtemAusstattung Ausstattung { get; init; } = new();
+        public AtemAusstattung Ausstattung { get; init; } = AtemModelle.Ausstattung(AtemModelle.Voreinstellung);
 
         public IReadOnlyList<MultiviewStand> Multiviews { get; init; } = Array.Empty<MultiviewStand>();
 
@@ -632,7 +632,7 @@ public sealed class SimulierterAtem : IAtemClient, IAsyncDisposable
         => AmFenster(multiviewIndex, windowIndex, fenster => fenster with { ZeigtRand = visible });
 
     public Task SetMultiviewWindowSafeAreaTypeAsync(int multiviewIndex, int windowIndex, Bildrandmarkierung markierung)
-        => AmFenster(multiviewIndex, windowIndex, fenster => markierung != Bildrandmarkierung.Keine
+        => AmFenster(multiviewIndex, windowIndex, fenster => markierung != Bildrandmarkierung.Aus
             ? fenster with { ZeigtBildrandmarkierungen = true, Markierung = markierung }
             : fenster with { ZeigtBildrandmarkierungen = false });
 

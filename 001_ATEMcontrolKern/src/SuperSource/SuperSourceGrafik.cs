@@ -54,6 +54,6 @@ public static class SuperSourceGrafik
         // Concat keeps the order: all media player fills first, then cameras and colour generators
         // in their input order; every other port type is dropped.
         return quellenAus.Where(q => q.PortType == SwitcherPortType.MediaPlayerFill).Concat(
-            quellenAus.Where(q => q.PortType is SwitcherPortType.Camera or SwitcherPortType.ColorGenerator)).ToList();
+            quellenAus.Where(q => q.PortType is SwitcherPortType.External or SwitcherPortType.ExternalDirect or SwitcherPortType.ColorGenerator)).ToList();
     }
 }

@@ -20,7 +20,7 @@ public static class VideohubLockStateExtensions
     /// Maps a status letter to a lock state; any letter other than "U", "O" or "L", including an
     /// empty value, becomes Other rather than failing.
     /// </summary>
-    public static VideohubLockState FromStatusLetter(string letter) => letter switch
+    public static VideohubLockState FromStatusLetter(this string letter) => letter switch
     {
         "U" => VideohubLockState.Unlocked,
         "O" => VideohubLockState.OwnedByUs,
