@@ -113,7 +113,7 @@ public static class Maskenwerk
                 pfad.AddCircle((float)mitteX + abstand, (float)mitteY, radius, SKPathDirection.Clockwise);
                 break;
             }
-            case Maskenform.Rechteck:
+            case Maskenform.Abgerundet:
             {
                 // The rectangle keeps a 16:9 aspect ratio; for example, 540 high gives 960 wide,
                 // with 64.8 corner radius.

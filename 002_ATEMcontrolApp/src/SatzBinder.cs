@@ -1,6 +1,9 @@
 using ATEMcontrol.Kern.Sprache;
 
-namespace ATEMcontrol.App;
+// VerbindungsLeiste.axaml schreibt {Satz …} ohne Vorsilbe.
+[assembly: Avalonia.Metadata.XmlnsDefinition("https://github.com/avaloniaui", "ATEMcontrol.App.Views")]
+
+namespace ATEMcontrol.App.Views;
 
 /// <summary>
 /// Quelle für den <c>{local:Satz}</c>-Markup-Aufruf: liefert den über

@@ -381,7 +381,7 @@ public sealed class AtemAttrappe : IAtemClient
     /// <summary>
     /// Schreibt alle Eingangsnamen auf die Vorgabe zurück, als wäre der Mischer frisch eingeschaltet.
     ///
-    /// Die Attrappe baut dazu ihre Eingangsliste aus <see cref="BaueEingaenge"/> neu auf; auch die
+    /// Die Attrappe baut dazu ihre Eingangsliste aus <see cref="BaueEingaenge"/> und den Hilfsausgängen neu auf; auch die
     /// PGM/PVW-Markierungen kehren damit auf die Vorgabe zurück. Gemeldet wird die Zahl der Eingänge davor.
     /// </summary>
     public Task<int> ResetAllInputNamesAsync()
@@ -398,6 +398,7 @@ public sealed class AtemAttrappe : IAtemClient
             anzahl = _switcherEingaenge.Count;
             _switcherEingaenge.Clear();
             BaueEingaenge();
+            _switcherEingaenge.AddRange(_auxAusgaenge.Select(a => new SwitcherInput { Id = a.Id, LongName = a.LongName, ShortName = a.ShortName, PortType = SwitcherPortType.AuxOutput }));
         }
         foreach (var id in geaendert)
             Updates?.Invoke(this, new AtemClientEvent.InputChanged(id));
@@ -493,6 +494,9 @@ public sealed class AtemAttrappe : IAtemClient
 
         lock (_schloss)
         {
+            _switcherEingaenge.Clear();
+            _auxAusgaenge.Clear();
+            _macros.Clear();
             // Inputs are built before aux outputs because BaueAusgaenge appends the aux outputs to
             // the input list as well, after the cameras and fixed sources.
             BaueEingaenge();
@@ -628,7 +632,7 @@ public sealed class AtemAttrappe : IAtemClient
                 fenster.Add(new MultiviewFenster
                 {
                     Nummer = f,
-                    QuelleId = programmOderVorschau ? (f == 0 ? 10010 : 10011) : (f - 1) % 8 + 1,
+                    QuelleId = programmOderVorschau ? (f == 0 ? 10010 : 10011) : (f - 2) % 8 + 1,
                     ZeigtNamen = true,
                     ZeigtPegel = programmOderVorschau,
                     ZeigtBildrandmarkierungen = false,

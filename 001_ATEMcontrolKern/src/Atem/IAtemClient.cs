@@ -43,11 +43,11 @@ public interface IAtemClient : IAsyncDisposable
     Task SetMacroLoopAsync(bool loop);
     Task<IReadOnlyList<SuperSourceState>> FetchSuperSourcesAsync();
     /// <summary>
-    /// superSourceIndex is one-based, so 1 means the first SuperSource. A null fillInputId leaves
+    /// superSourceIndex is zero-based, so 0 means the first SuperSource. A null fillInputId leaves
     /// the art fill as it is and only changes the boxes.
     /// </summary>
-    Task ApplySuperSourceBoxesAsync(IReadOnlyList<SuperSourceBoxSpec> boxes, long? fillInputId, int superSourceIndex = 1);
-    Task SetSuperSourceArtAsync(long fillInputId, long cutInputId, bool foreground, bool preMultiplied, int superSourceIndex = 1);
+    Task ApplySuperSourceBoxesAsync(IReadOnlyList<SuperSourceBoxSpec> boxes, long? fillInputId, int superSourceIndex = 0);
+    Task SetSuperSourceArtAsync(long fillInputId, long cutInputId, bool foreground, bool preMultiplied, int superSourceIndex = 0);
     /// <summary>
     /// Records the given steps as a macro in the slot macroIndex, replacing whatever that slot held
     /// before.

@@ -131,14 +131,14 @@ public static class AtemQuellennummern
     /// <summary>Erster externer Eingang (SDI in 1).</summary>
     public const long ErsterEingang = 1;
 
-    /// <summary>Fill-Ausgang des ersten Medienspielers; Medienspieler 2 ist 2003 … und das jeweils zugeordnete Key-Bild ist die ID + 1.</summary>
-    public const long ErsterMediaPlayerFill = 2001;
+    /// <summary>Fill-Ausgang des ersten Medienspielers; Medienspieler 2 ist 3020 … und das jeweils zugeordnete Key-Bild ist die ID + 1.</summary>
+    public const long ErsterMediaPlayerFill = 3010;
 
     /// <summary>Erste Farbfläche (Color Generator).</summary>
-    public const long ErsteFarbflaeche = 2101;
+    public const long ErsteFarbflaeche = 2001;
 
     /// <summary>Farbbalken (Color Bars).</summary>
-    public const long Farbbalken = 3010;
+    public const long Farbbalken = 1000;
 
     /// <summary>Erste SuperSource-Leinwand; jede weitere Leinwand ist die fortlaufende ID.</summary>
     public const long ErsterSuperSource = 6000;
@@ -152,10 +152,10 @@ public static class AtemQuellennummern
     /// <summary>ID von Fill und Key des Medienspielers <paramref name="nummer"/> (ab 1). Key ist stets die ID + 1.</summary>
     public static (long Fill, long Key) MediaPlayer(int nummer)
     {
-        // Players are spaced two IDs apart because the key takes the ID just after the fill:
-        // player 1 gives 2001/2002, player 2 gives 2003/2004, player 3 gives 2005/2006. The number
-        // is not checked, so 0 would yield 1999/2000.
-        long erste = ErsterMediaPlayerFill + (nummer - 1) * 2;
+        // Players are spaced ten IDs apart and the key takes the ID just after the fill:
+        // player 1 gives 3010/3011, player 2 gives 3020/3021, player 3 gives 3030/3031. The number
+        // is not checked, so 0 would yield 3000/3001.
+        long erste = ErsterMediaPlayerFill + (nummer - 1) * 10;
         // The key is always the fill ID + 1. Ausstattung relies on this when it adds the key as a
         // separate input.
         return (erste, erste + 1);
@@ -233,7 +233,7 @@ public static class AtemModelle
     /// </summary>
     public static AtemAusstattung Ausstattung(AtemModell modell)
     {
-        // Player-Input-IDs sind 2001, 2003, …; der Key-Eingang ist die ID + 1.
+        // Player-Input-IDs sind 3010, 3020, …; der Key-Eingang ist die ID + 1.
         var eingaenge = new List<SwitcherInput>
         {
             new() { Id = AtemQuellennummern.Schwarz, LongName = "Black", ShortName = "BLK", PortType = SwitcherPortType.Black },
@@ -282,7 +282,7 @@ public static class AtemModelle
         // Zwei Farbflächen: "Color 1" und "Color 2".
         for (int nummer = 1; nummer <= 2; nummer++)
         {
-            // Colour generators get IDs 2101 and 2102 and are added for every model, whatever the
+            // Colour generators get IDs 2001 and 2002 and are added for every model, whatever the
             // model values say.
             eingaenge.Add(new SwitcherInput
             {
@@ -293,7 +293,7 @@ public static class AtemModelle
             });
         }
 
-        // Colour bars are a single fixed source at 3010 and are present in every preset.
+        // Colour bars are a single fixed source at 1000 and are present in every preset.
         eingaenge.Add(new SwitcherInput
         {
             Id = AtemQuellennummern.Farbbalken,

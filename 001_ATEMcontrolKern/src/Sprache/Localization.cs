@@ -116,3 +116,11 @@ public sealed class Localization
         return ergebnis.ToString();
     }
 }
+
+/// <summary>Kurzschreibung <c>"…".L()</c> für <see cref="Localization.L(string)"/>.</summary>
+public static class LocalizationExtensions
+{
+    public static string L(this string german) => Localization.L(german);
+
+    public static string L(this string german, params object[] arguments) => Localization.L(german, arguments);
+}

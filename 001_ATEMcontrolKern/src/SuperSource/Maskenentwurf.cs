@@ -32,6 +32,15 @@ public readonly record struct Farbe : System.IEquatable<Farbe>
     /// <summary>Die Farbe als Zeichenkette, etwa <c>#FFCC00</c>.</summary>
     public string AlsHex => $"#{R:X2}{G:X2}{B:X2}";
 
+    /// <summary>Liest <c>#RRGGBB</c>, das <c>#</c> darf fehlen; halb getippter Text gibt null.</summary>
+    public static Farbe? Lies(string? text)
+    {
+        var hex = text?.Trim().TrimStart('#') ?? "";
+        return hex.Length == 6 && uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out var wert)
+            ? new Farbe((byte)(wert >> 16), (byte)(wert >> 8), (byte)wert)
+            : null;
+    }
+
     /// <summary>Zerlegt die Farbe in ihre Anteile.</summary>
     public void Deconstruct(out byte R, out byte G, out byte B)
     {

@@ -8,10 +8,10 @@ using Avalonia.Platform.Storage;
 using ATEMcontrol.App.ViewModels;
 using ATEMcontrol.Kern.Sprache;
 using ATEMcontrol.Kern.Geraeteuebersicht;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 
 namespace ATEMcontrol.App.Pdf
 {
@@ -66,7 +66,7 @@ namespace ATEMcontrol.App.Pdf
     /// <remarks><para>MigraDoc baut das Dokument, PDFsharp schreibt die Datei.</para></remarks>
     public sealed partial class UebersichtPdfZeichner : IUebersichtZeichner
     {
-        private const double SeitenBreite = 842;   // DIN-A4 quer
+        private const double SeitenBreite = 841.89;   // DIN-A4 quer
         private const double Rand          = 40;
 
         /// <exception cref="InvalidOperationException">Es wurde keine brauchbare Schrift gefunden.</exception>
@@ -78,7 +78,7 @@ namespace ATEMcontrol.App.Pdf
                 throw new InvalidOperationException("Es wurde keine Schrift gefunden, mit der sich das PDF zeichnen ließe.");
 
             var dokument = Baue(blatt);
-            var renderer = new PdfDocumentRenderer { Document = dokument };
+            var renderer = new PdfDocumentRenderer(true) { Document = dokument };
             renderer.RenderDocument();
             using var strom = new MemoryStream();
             // Writes into memory so the caller decides where the bytes go; the stream stays open
@@ -96,7 +96,7 @@ namespace ATEMcontrol.App.Pdf
             var normal = dok.Styles["Normal"];
             normal.Font.Name = "Arial";
             normal.Font.Size = 9;
-            normal.Font.Color = Color.FromRgb(0x1A, 0x1A, 0x1A);
+            normal.Font.Color = new Color(0x1A, 0x1A, 0x1A);
 
             var abschnitt = dok.AddSection();
             var seite = abschnitt.PageSetup;
@@ -109,7 +109,7 @@ namespace ATEMcontrol.App.Pdf
             seite.HeaderDistance = Unit.FromPoint(30);
             seite.FooterDistance = Unit.FromPoint(26);
 
-            // Usable width between the margins: 842 − 2 × 40 = 762 pt. Header tab and column
+            // Usable width between the margins: 841.89 − 2 × 40 = 761.89 pt. Header tab and column
             // widths rely on this matching the page setup below.
             var breite = SeitenBreite - 2 * Rand;
             Kopf(abschnitt, blatt, breite);
@@ -124,11 +124,11 @@ namespace ATEMcontrol.App.Pdf
             return dok;
         }
 
-        private static readonly Color Schwarz = Color.FromRgb(0x00, 0x00, 0x00);
-        private static readonly Color Grau = Color.FromRgb(0x59, 0x59, 0x59);
-        private static readonly Color Hellgrau = Color.FromRgb(0xE6, 0xE6, 0xE6);
-        private static readonly Color Streifen = Color.FromRgb(0xF6, 0xF6, 0xF6);
-        private static readonly Color Linie = Color.FromRgb(0xE0, 0xE0, 0xE0);
+        private static readonly Color Schwarz = new Color(0x00, 0x00, 0x00);
+        private static readonly Color Grau = new Color(0x59, 0x59, 0x59);
+        private static readonly Color Hellgrau = new Color(0xE6, 0xE6, 0xE6);
+        private static readonly Color Streifen = new Color(0xF6, 0xF6, 0xF6);
+        private static readonly Color Linie = new Color(0xE0, 0xE0, 0xE0);
 
         /// <summary>Titel links, Ausgabezeit rechts auf einer feinen Trennlinie.</summary>
         private static void Kopf(Section abschnitt, UebersichtBlatt blatt, double breite)
@@ -137,7 +137,7 @@ namespace ATEMcontrol.App.Pdf
             // Right tab at the full usable width pushes the timestamp to the right margin.
             absatz.Format.TabStops.AddTabStop(Unit.FromPoint(breite), TabAlignment.Right);
             absatz.Format.Borders.Bottom.Width = Unit.FromPoint(0.7);
-            absatz.Format.Borders.Bottom.Color = Color.FromRgb(0xB3, 0xB3, 0xB3);
+            absatz.Format.Borders.Bottom.Color = new Color(0xB3, 0xB3, 0xB3);
             absatz.Format.Borders.DistanceFromBottom = Unit.FromPoint(4);
 
             var titel = absatz.AddFormattedText(Localization.L("ATEMcontrol — Geräteübersicht"));
@@ -156,7 +156,7 @@ namespace ATEMcontrol.App.Pdf
             var absatz = abschnitt.Footers.Primary.AddParagraph();
             absatz.Format.Alignment = ParagraphAlignment.Right;
             absatz.Format.Font.Size = 9;
-            absatz.Format.Font.Color = Color.FromRgb(0x73, 0x73, 0x73);
+            absatz.Format.Font.Color = new Color(0x73, 0x73, 0x73);
 
             // Die Seitenfelder sind keine losen Werte im Satz, sondern wandern an die Stelle ihrer Platzhalter.
             var satz = Localization.Shared.Text("Seite %1$@ von %2$@");
@@ -333,6 +333,8 @@ namespace ATEMcontrol.App.Pdf
 
         /// <summary>Jedes Kriterium landet auf einer der beiden Schriften; wo MigraDoc die Fettschrift verlangt,
         /// kommt sie von <see cref="_fett"/>.</summary>
+        public string DefaultFontName => Normal;
+
         public FontResolverInfo? ResolveTypeface(string familyName, bool isBold, bool isItalic)
             => Gefunden ? new FontResolverInfo(isBold ? Fett : Normal) : null;
 

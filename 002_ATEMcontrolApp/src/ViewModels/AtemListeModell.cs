@@ -259,7 +259,7 @@ public partial class AtemListeModell : ObservableObject
             // The chosen parts combine as flags. If all four switches are off, the result is
             // Keine, and KannUebertragen is false.
             var teile = Uebertragungsteile.Keine;
-            if (UebertraegtBeschriftungen) teile |= Uebertragungsteile.Tasten;
+            if (UebertraegtBeschriftungen) teile |= Uebertragungsteile.Beschriftungen;
             if (UebertraegtMultiview) teile |= Uebertragungsteile.Multiview;
             if (UebertraegtSuperSource) teile |= Uebertragungsteile.SuperSource;
             if (UebertraegtAux) teile |= Uebertragungsteile.Aux;

@@ -492,7 +492,7 @@ public partial class AtemSeiteModell : ObservableObject
         // Only external inputs count, direct ones included; black, bars, keys and similar internal
         // sources do not.
         ExterneEingaenge = Quellen.Count(z =>
-            z.PortArt is SwitcherPortType.External or SwitcherPortType.DirectExternal);
+            z.PortArt is SwitcherPortType.External or SwitcherPortType.ExternalDirect);
 
         foreach (var ausgang in await _verbindung.FetchAuxOutputsAsync())
         {
@@ -612,7 +612,7 @@ public partial class AtemSeiteModell : ObservableObject
         var quelle = $"{nummer}";
         // An invalid argument means the name itself was refused before sending, so the user is
         // asked to change it; any other error points at the connection.
-        if (f.Kind == AtemClientErrorKind.InvalidArgument)
+        if (f.Kind == AtemClientErrorKind.InvalidLabel)
         {
             return langerName
                 ? Localization.L(
@@ -651,14 +651,14 @@ public partial class AtemSeiteModell : ObservableObject
         SwitcherPortType.ColorBars => Localization.L("Farbbalken"),
         SwitcherPortType.ColorGenerator => Localization.L("Farbe"),
         SwitcherPortType.MediaPlayerFill => Localization.L("Media Player"),
-        SwitcherPortType.MediaPlayerKey => Localization.L("Media Player (Key)"),
+        SwitcherPortType.MediaPlayerCut => Localization.L("Media Player (Key)"),
         SwitcherPortType.SuperSource => Localization.L("SuperSource"),
         SwitcherPortType.MeOutput => "M/E",
-        SwitcherPortType.Auxiliary => Localization.L("Aux"),
-        SwitcherPortType.Key => "Key",
-        SwitcherPortType.Multiviewer => Localization.L("Multiview"),
-        SwitcherPortType.Audio => "Audio",
-        SwitcherPortType.DirectExternal => Localization.L("Eingang (direkt)"),
+        SwitcherPortType.AuxOutput => Localization.L("Aux"),
+        SwitcherPortType.KeyCutOutput => "Key",
+        SwitcherPortType.Multiview => Localization.L("Multiview"),
+        SwitcherPortType.AudioMonitor => "Audio",
+        SwitcherPortType.ExternalDirect => Localization.L("Eingang (direkt)"),
         _ => Localization.L("Unbekannt"),
     };
 

@@ -1,4 +1,3 @@
-using ATEMcontrol.Kern.Geraet;
 using ATEMcontrol.Kern.Simulator;
 
 namespace ATEMcontrol.App.ViewModels;

@@ -102,13 +102,13 @@ public sealed partial class AufnahmeTafel : TransportTafel
     /// <summary>Der Mischer meldet einen Fehler, und die Aufnahme steht.</summary>
     private bool GescheitertUndStill =>
         Status.Error != RecordingError.None &&
-        Status.State is MediaTransportState.Idle or MediaTransportState.Failed;
+        Status.State is MediaTransportState.Idle;
 
     public Licht Lampe => GescheitertUndStill
         ? Licht.Fehler
         : Status.State switch
         {
-            MediaTransportState.Recording => Licht.An,
+            MediaTransportState.Active => Licht.An,
             MediaTransportState.Idle => Licht.Aus,
             _ => Licht.Uebergang,
         };
@@ -128,7 +128,7 @@ public sealed partial class AufnahmeTafel : TransportTafel
     {
         get
         {
-            if (Status.State != MediaTransportState.Recording)
+            if (Status.State != MediaTransportState.Active)
             {
                 return "";
             }
@@ -181,13 +181,11 @@ public sealed partial class AufnahmeTafel : TransportTafel
     public bool HatHinweis => Hinweis.Length > 0;
 
     /// <summary>„Stoppen“ auch im Übergang.</summary>
-    public bool ZeigtStoppen => Status.State is MediaTransportState.Starting or MediaTransportState.Recording
-        or MediaTransportState.Failed;
+    public bool ZeigtStoppen => Status.State is MediaTransportState.Connecting or MediaTransportState.Active;
     public bool ZeigtStarten => !ZeigtStoppen;
 
     /// <summary>
-    /// Starting requires the Idle state and IsAvailable. Failed is excluded even though it shows
-    /// Stop.
+    /// Starting requires the Idle state and IsAvailable.
     /// </summary>
     public bool KannStarten => Verbunden && Faehig == Faehigkeit.Ja
         && Status.State == MediaTransportState.Idle && Status.IsAvailable;
@@ -339,7 +337,7 @@ public sealed partial class AufnahmeTafel : TransportTafel
             // push cannot be overwritten by an older fetched status.
             Faehig = Faehigkeit.Ja;
         }
-        catch (AtemClientException fehler) when (fehler.Kind == AtemClientErrorKind.Unsupported)
+        catch (AtemClientException fehler) when (fehler.Kind == AtemClientErrorKind.FeatureUnavailable)
         {
             // Unsupported marks the tafel as unable to record, but only while this load is still
             // current.
@@ -402,7 +400,7 @@ public sealed partial class StreamAufnahmeSeiteModell : ObservableObject
     [RelayCommand]
     private void FehlerSchliessen() => Fehler = null;
 
-    public StreamAufnahmeSeiteModell(AtemSeiteModell? atem)
+    public StreamAufnahmeSeiteModell(AtemSeiteModell? atem = null)
     {
         _atem = atem;
         Streaming = new StreamTafel(() => KlientJetzt(), MeldeFehler);

@@ -47,14 +47,14 @@ public partial class AusgangZeile : VideohubPortZeile
     /// <summary>
     /// Only a lock held by another client blocks switching; our own lock still allows it.
     /// </summary>
-    public bool KannSchalten => Sperre != VideohubLockState.FromOther;
-    public bool VonUns => Sperre == VideohubLockState.FromUs;
+    public bool KannSchalten => Sperre != VideohubLockState.LockedByOther;
+    public bool VonUns => Sperre == VideohubLockState.OwnedByUs;
 
     public string SperreText => Sperre switch
     {
         VideohubLockState.Unlocked => L("Frei"),
-        VideohubLockState.FromUs => L("Von uns gesperrt"),
-        VideohubLockState.FromOther => L("Gesperrt (anderer Client)"),
+        VideohubLockState.OwnedByUs => L("Von uns gesperrt"),
+        VideohubLockState.LockedByOther => L("Gesperrt (anderer Client)"),
         _ => L("Unbekannt"),
     };
 
@@ -101,7 +101,7 @@ public partial class AusgangZeile : VideohubPortZeile
     private Task SperreUmschalten() => _sperreSetzen is null
         ? Task.CompletedTask
         : _sperreSetzen(Nummer,
-            VonUns ? VideohubLockState.Unlocked : VideohubLockState.FromUs);
+            VonUns ? VideohubLockState.Unlocked : VideohubLockState.OwnedByUs);
 
     partial void OnGewaehlterEingangChanged(EingangZeile? value)
     {

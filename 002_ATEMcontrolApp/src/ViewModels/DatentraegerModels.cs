@@ -87,10 +87,10 @@ public static class StreamAufnahmeAnzeige
     /// </summary>
     public static string Zustand(MediaTransportState zustand) => zustand switch
     {
-        MediaTransportState.Inaktiv => Localization.L("Inaktiv"),
-        MediaTransportState.Startend => Localization.L("Startet …"),
-        MediaTransportState.Aktiv => Localization.L("Aktiv"),
-        MediaTransportState.Stoppend => Localization.L("Stoppt …"),
+        MediaTransportState.Idle => Localization.L("Inaktiv"),
+        MediaTransportState.Connecting => Localization.L("Startet …"),
+        MediaTransportState.Active => Localization.L("Aktiv"),
+        MediaTransportState.Stopping => Localization.L("Stoppt …"),
         _ => Localization.L("Unbekannt"),
     };
 }

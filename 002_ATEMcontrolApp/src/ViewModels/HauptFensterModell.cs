@@ -99,9 +99,9 @@ public partial class HauptFensterModell : ObservableObject
 
     public IReadOnlyList<SprachWahl> Sprachen { get; } =
     [
-        new(AppLanguage.Deutsch, AppLanguageExtensions.DisplayName(AppLanguage.Deutsch)),
-        new(AppLanguage.Englisch, AppLanguageExtensions.DisplayName(AppLanguage.Englisch)),
-        new(AppLanguage.JapanischRoemisch, AppLanguageExtensions.DisplayName(AppLanguage.JapanischRoemisch)),
+        new(AppLanguage.De, AppLanguageExtensions.DisplayName(AppLanguage.De)),
+        new(AppLanguage.En, AppLanguageExtensions.DisplayName(AppLanguage.En)),
+        new(AppLanguage.Fr, AppLanguageExtensions.DisplayName(AppLanguage.Fr)),
     ];
 
     private SprachWahl? _sprache;

@@ -279,6 +279,7 @@ public partial class HyperDeckGeraetModell : ObservableObject
 
     // MARK: Das Transportpult
 
+    [RelayCommand] private Task AnhaltenAsync() => Fuehre(() => _verbindung.StopAsync());
     [RelayCommand] private Task AbspielenAsync() => Fuehre(() => _verbindung.PlayAsync());
     [RelayCommand] private Task FreigebenAsync() => Fuehre(() => _verbindung.SetRemoteEnabledAsync(true));
     [RelayCommand] private Task BlinkenAsync() => Fuehre(() => _verbindung.IdentifyAsync(true));
@@ -315,7 +316,7 @@ public partial class HyperDeckGeraetModell : ObservableObject
     private void ClipBereitstellen(int nummer) => Fuehre(() => _verbindung.GotoClipAsync(nummer));
 
     /// <summary>Zeigt ein bestimmtes Video, vom Anfang an.</summary>
-    private void ClipAbspielen(int nummer) => Fuehre(() => _verbindung.PlayAsync(clip: nummer));
+    private void ClipAbspielen(int nummer) => Fuehre(() => _verbindung.PlayAsync(clipId: nummer));
 
     /// <summary>Nimmt einen Einschub als Quelle an.</summary>
     private void EinschubWaehlen(HyperDeckEinschubZeile zeile) => Fuehre(() => _verbindung.SelectSlotAsync(zeile.Nummer));

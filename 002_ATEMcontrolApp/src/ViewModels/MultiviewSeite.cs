@@ -146,7 +146,7 @@ public partial class MultiviewSeiteModell : ObservableObject
     /// <summary>
     /// With no device, the page stays empty until AufGeraetUmstellen is called.
     /// </summary>
-    public MultiviewSeiteModell(AtemSeiteModell? atem)
+    public MultiviewSeiteModell(AtemSeiteModell? atem = null)
     {
         _atem = atem;
         if (_atem is not null) _atem.PropertyChanged += AtemHatSichGeaendert;
@@ -562,6 +562,3 @@ public partial class MultiviewSeiteModell : ObservableObject
         OnPropertyChanged(nameof(RaenderKnopf));
     }
 }
-
-/// <summary>Eine benannte Aufteilung in der Leiste — <see cref="Wert"/> ist die Aufteilung, die der Mischer kennt.</summary>
-public sealed record AufteilungWahl(Multiviewaufteilung Wert, string Anzeige);

@@ -36,8 +36,8 @@ public sealed record MarkierungWahl(Bildrandmarkierung Wert, string Name)
     /// <summary>Die Wahl zu einem Atemwert.</summary>
     public static MarkierungWahl Aus(Bildrandmarkierung wert) => new(wert, wert switch
     {
-        Bildrandmarkierung._16_9 => "16:9",
-        Bildrandmarkierung._9_16 => "9:16",
+        Bildrandmarkierung.Auf16zu9 => "16:9",
+        Bildrandmarkierung.Auf9zu16 => "9:16",
         _ => Localization.L("Aus")
     });
 }

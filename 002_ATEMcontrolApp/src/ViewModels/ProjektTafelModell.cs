@@ -3,7 +3,6 @@ namespace ATEMcontrol.App.ViewModels;
 using System.Collections.ObjectModel;
 using System.IO;
 
-using ATEMcontrol.App.Services.Sprache;
 using ATEMcontrol.Kern.Projekt;
 using ATEMcontrol.Kern.Sprache;
 
@@ -13,7 +12,7 @@ using CommunityToolkit.Mvvm.Input;
 /// Gemeinsamer Rahmen aller Projekt-Tafeln: Sichern, Laden ohne Senden,
 /// „Gespeichert, nicht gesendet" mit Verwerfen, Zurückspielen der gewählten
 /// Bereiche und Zurücksetzen nur auf ausdrückliche Bestätigung.
-public abstract class ProjektTafelModell : ObservableObject
+public abstract partial class ProjektTafelModell : ObservableObject
 {
     private readonly Func<IProjektDateidialog?> _dialog;
     private GeladeneProjektdatei? _geladen;

@@ -73,6 +73,9 @@ public partial class SchreibtischModell : ObservableObject
     /// <summary>Warum die Anzeige leer bleibt — ohne Grund steht da nur leere Fläche.</summary>
     public SchreibtischLeerGrund? LeerGrund { get; private set; } = SchreibtischLeerGrund.KeinGeraet;
 
+    /// <summary>Ob der Satz zum Grund gezeigt wird.</summary>
+    public bool ZeigtHinweis => LeerGrund is not null;
+
     public bool HatFehler => !string.IsNullOrEmpty(Fehler);
     public bool HatZeilen => Zeilen.Count > 0;
 

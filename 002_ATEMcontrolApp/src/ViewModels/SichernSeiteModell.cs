@@ -40,7 +40,7 @@ public sealed class AtemSicherungModell : ProjektTafelModell
         foreach (var ist in AtemProjektDienst.UnterstuetzteBereiche)
             SichernBereiche.Add(NeueWahl(ist, ist.Rohwert(),
                 NameVon(ist), ErklaerungVon(ist),
-                soll: true, aktiv: true));
+                gewaehlt: true, waehlbar: true));
     }
 
     private AtemSeiteModell? _geraet;
@@ -109,7 +109,7 @@ public sealed class AtemSicherungModell : ProjektTafelModell
             var ist = AtemProjektDienst.IstUnterstuetzt(bereich);
             return NeueWahl(bereich, bereich.Rohwert(),
                 NameVon(bereich), ErklaerungVon(bereich),
-                soll: ist, aktiv: ist);
+                gewaehlt: ist, waehlbar: ist);
         }).ToList();
 
         return new GeladeneProjektdatei(

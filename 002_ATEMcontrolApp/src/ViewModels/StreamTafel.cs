@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using ATEMcontrol.Kern.Atem;
-using ATEMcontrol.Kern.Bereit;
 using ATEMcontrol.Kern.Sprache;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -168,7 +167,7 @@ namespace ATEMcontrol.App.ViewModels
 
         /// <summary>Ob der Mischer einen Fehler meldet, während die Sendung ruht oder gescheitert ist.</summary>
         private bool GescheitertUndStill => Status.Error != StreamingError.None
-            && Status.State is MediaTransportState.Idle or MediaTransportState.Error;
+            && Status.State is MediaTransportState.Idle;
 
         // --- Abgeleitete Anzeige --------------------------------------------------------------------------
 
@@ -177,7 +176,7 @@ namespace ATEMcontrol.App.ViewModels
             : Status.State switch
             {
                 MediaTransportState.Idle => Licht.Aus,
-                MediaTransportState.Streaming => Licht.An,
+                MediaTransportState.Active => Licht.An,
                 _ => Licht.Uebergang,
             };
 
@@ -192,7 +191,7 @@ namespace ATEMcontrol.App.ViewModels
 
         /// <summary>Laufzeit und Bitrate der laufenden Sendung.</summary>
         public string Detail =>
-            Status.State != MediaTransportState.Streaming ? ""
+            Status.State != MediaTransportState.Active ? ""
             : StreamAufnahmeAnzeige.Dauer(Status.DurationSeconds)
                 + " · " + StreamAufnahmeAnzeige.Rate(Status.EncodingBitrateBitsPerSecond);
 
@@ -205,8 +204,8 @@ namespace ATEMcontrol.App.ViewModels
         public bool HatHinweis => Hinweis.Length > 0;
 
         /// <summary>Die Schaltfläche wechselt zwischen Starten und Stoppen.</summary>
-        public bool ZeigtStoppen => Status.State is MediaTransportState.Starting
-            or MediaTransportState.Streaming or MediaTransportState.Error;
+        public bool ZeigtStoppen => Status.State is MediaTransportState.Connecting
+            or MediaTransportState.Active;
 
         public bool ZeigtStarten => !ZeigtStoppen;
 
@@ -357,7 +356,7 @@ namespace ATEMcontrol.App.ViewModels
                 Status = stand with { };
                 Faehig = Faehigkeit.Ja;
             }
-            catch (AtemClientException ex) when (ex.Kind == AtemClientErrorKind.UnsupportedVideoMode)
+            catch (AtemClientException ex) when (ex.Kind == AtemClientErrorKind.FeatureUnavailable)
             {
                 // A mixer whose video mode does not allow streaming is marked as not capable
                 // rather than reported as an error; without this, Faehig would stay Unknown and

@@ -92,7 +92,7 @@ namespace ATEMcontrol.App.ViewModels
         [
             new(Maskenform.Herz,   Localization.L("Herz")),
             new(Maskenform.Kreis,  Localization.L("Kreis")),
-            new(Maskenform.Zweikreis,   Localization.L("Zwei Kreise")),
+            new(Maskenform.Doppelkreis,   Localization.L("Zwei Kreise")),
             new(Maskenform.Sechseck,    Localization.L("Sechseck")),
             new(Maskenform.Abgerundet, Localization.L("Abgerundet")),
             new(Maskenform.Raute,      Localization.L("Raute")),
@@ -278,7 +278,7 @@ namespace ATEMcontrol.App.ViewModels
             new SuperSourceBox { Index = 3, IsEnabled = false, SourceName = "Camera4", Size = 0.5, X = +8,   Y = -4.5 },
         ];
 
-        public SuperSourceSeiteModell(AtemSeiteModell atem, VorlagenQuellenSpeicher? quellen = null)
+        public SuperSourceSeiteModell(AtemSeiteModell? atem = null, VorlagenQuellenSpeicher? quellen = null)
         {
             _atem = atem;
             _quellen = quellen ?? new VorlagenQuellenSpeicher();

@@ -16,8 +16,8 @@ public partial class TasteZeile : ObservableObject
     /// </summary>
     private static readonly IReadOnlyList<TastenartWahl> Moegliche =
     [
-        new TastenartWahl(PanelButtonKind.Momentary, PanelButtonKind.Momentary.DisplayName()),
-        new TastenartWahl(PanelButtonKind.Latching, PanelButtonKind.Latching.DisplayName()),
+        new TastenartWahl(PanelButtonKind.Source, PanelButtonKind.Source.DisplayName()),
+        new TastenartWahl(PanelButtonKind.Destination, PanelButtonKind.Destination.DisplayName()),
     ];
 
     public TasteZeile(int nummer)

@@ -294,11 +294,11 @@ public partial class VideohubListeModell : ObservableObject
   /// </summary>
   public bool KannUebertragen
     => !Laeuft && Quelle != null && Ziel is { IstSimulator: false } z
-       && z.Verbunden && Ziele.Contains(z) && Teile != Uebertragungsteile.Nichts;
+       && z.Verbunden && Ziele.Contains(z) && Teile != Uebertragungsteile.Keine;
 
   private Uebertragungsteile Teile =>
-    (UebertraegtBeschriftungen ? Uebertragungsteile.Namen : Uebertragungsteile.Nichts)
-    | (UebertraegtRouting ? Uebertragungsteile.Routing : Uebertragungsteile.Nichts);
+    (UebertraegtBeschriftungen ? Uebertragungsteile.Beschriftungen : Uebertragungsteile.Keine)
+    | (UebertraegtRouting ? Uebertragungsteile.Routing : Uebertragungsteile.Keine);
 
   [RelayCommand]
   private async Task UebertragenAsync()

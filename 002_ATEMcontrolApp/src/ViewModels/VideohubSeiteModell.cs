@@ -236,7 +236,7 @@ public partial class VideohubSeiteModell : ObservableObject
         Fehler = null;
         try
         {
-            var geraet = await _verbindung.ConnectAsync(Adresse, 9990, abbruch);
+            var geraet = await _verbindung.ConnectAsync(Adresse.Trim(), 9990, abbruch);
             Geraet = $"{geraet.ModelName} · {geraet.InputCount} Eingänge · {geraet.OutputCount} Ausgänge";
             if (!Simulator) AdresseHatGeklappt?.Invoke(Adresse);
             if (!IstSimulator) EintragGeaendert?.Invoke();

@@ -26,8 +26,8 @@ public sealed class VideohubSicherungModell : ProjektTafelModell
                 bereich.Rohwert(),
                 NameVon(bereich),
                 ErklaerungVon(bereich),
-                einsetzbar: true,
-                standardAn: true));
+                waehlbar: true,
+                gewaehlt: true));
         }
     }
 
@@ -98,7 +98,7 @@ public sealed class VideohubSicherungModell : ProjektTafelModell
         // Restore offers only the areas the file actually holds, not every enum value, so a file
         // without locks cannot select locks.
         var bereiche = projekt.VerfuegbareBereiche
-            .Select(bereich => NeueWahl(bereich, bereich.Rohwert(), NameVon(bereich), ErklaerungVon(bereich), einsetzbar: true, standardAn: true))
+            .Select(bereich => NeueWahl(bereich, bereich.Rohwert(), NameVon(bereich), ErklaerungVon(bereich), waehlbar: true, gewaehlt: true))
             .ToList();
         // The false is a fixed value passed to the base; the file's device name, save time and
         // newer-format flag come from the decoded project.
@@ -125,7 +125,7 @@ public sealed class VideohubSicherungModell : ProjektTafelModell
     /// </summary>
     private static Func<string> NameVon(VideohubProjektBereich bereich) => bereich switch
     {
-        VideohubProjektBereich.Beschriftung => () => Localization.L("Beschriftungen"),
+        VideohubProjektBereich.Beschriftungen => () => Localization.L("Beschriftungen"),
         VideohubProjektBereich.Routing      => () => Localization.L("Routing"),
         VideohubProjektBereich.Sperren      => () => Localization.L("Sperren"),
         _                                   => () => "",
@@ -133,7 +133,7 @@ public sealed class VideohubSicherungModell : ProjektTafelModell
 
     private static Func<string> ErklaerungVon(VideohubProjektBereich bereich) => bereich switch
     {
-        VideohubProjektBereich.Beschriftung => () => Localization.L("Namen aller Ein- und Ausgänge"),
+        VideohubProjektBereich.Beschriftungen => () => Localization.L("Namen aller Ein- und Ausgänge"),
         VideohubProjektBereich.Routing      => () => Localization.L("Welcher Eingang auf welchem Ausgang liegt"),
         VideohubProjektBereich.Sperren      => () => Localization.L("Gesperrte Ausgänge"),
         _                                   => () => "",

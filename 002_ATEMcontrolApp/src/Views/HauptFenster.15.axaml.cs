@@ -12,6 +12,7 @@ namespace ATEMcontrol.App.Views;
 
 public partial class HauptFenster : Window
 {
+#if false // Gehört zu einem anderen Programm (MischerViewModel gibt es hier nicht).
         private void VorschauMausBewegt(object? sender, PointerEventArgs e)
         {
             // Without a control there are no bounds to scale against, so the move is ignored.
@@ -34,6 +35,8 @@ public partial class HauptFenster : Window
             // Clears the hover position when the pointer leaves, so no stale cell stays marked.
             if (DataContext is MischerViewModel vm) vm.VorschauHoverLoeschen();
         }
+
+#endif
 
         /// <summary>
         /// Builds the card for one recording slot entirely in code; every binding uses a relative

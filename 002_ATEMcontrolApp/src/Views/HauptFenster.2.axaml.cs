@@ -18,7 +18,7 @@ namespace ATEMcontrol.App.Views
       new FuncDataTemplate<VideohubListeModell>((modell, namen) => GeraeteLeiste<VideohubSeiteModell>());
 
     private IDataTemplate SmartControlLeisteVorlage() =>
-      new FuncDataTemplate<SmartControlListeModell>((modell, namen) => BaueSmartControlLeiste());
+      new FuncDataTemplate<SmartControlListeModell>((modell, namen) => GeraeteLeiste<SmartControlSeiteModell>());
 
     /// <summary>
     /// Builds a wrapping bar with one button per entry of the bound "Geraete" list; TSeite only

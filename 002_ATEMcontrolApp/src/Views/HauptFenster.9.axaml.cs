@@ -16,6 +16,7 @@ namespace ATEMcontrol.App.Views;
 
 public partial class HauptFenster : Window
 {
+#if false // Gehört zu einem anderen Programm (Ziehen und Ablegen); gebaut wird HauptFenster.axaml.cs.
     public HauptFenster()
     {
         InitializeComponent();
@@ -37,6 +38,8 @@ public partial class HauptFenster : Window
             DataContext is HauptFensterAnsicht ansicht)
             ansicht.DateienAnnehmen(e.Data.GetFiles());
     }
+
+#endif
 
     /// <summary>
     /// GeraetZeileBauen builds one device row in code. Every binding path, such as Verbunden,
@@ -272,11 +275,14 @@ public partial class HauptFenster : Window
         return zeile;
     }
 
+#if false // Steht auch in HauptFenster.12.axaml.cs.
     /// <summary>
     /// FindResource returns null for an unknown key. The "as IBrush" casts then leave Fill or
     /// Foreground unset instead of throwing.
     /// </summary>
     private object? Ressource(string schluessel) => this.FindResource(schluessel);
+
+#endif
 
     /// <summary>
     /// Satz passes the text to SatzExtension and returns whatever ProvideValue gives back. That can
@@ -285,6 +291,7 @@ public partial class HauptFenster : Window
     /// </summary>
     private static object? Satz(string text) => new SatzExtension(text).ProvideValue(null!);
 
+#if false // Steht auch in HauptFenster.8.axaml.cs.
     /// <summary>
     /// Setzen binds the property when the value is an IBinding and sets it once otherwise. This
     /// lets the Satz results work either way.
@@ -296,4 +303,5 @@ public partial class HauptFenster : Window
         else
             ziel.SetValue(eigenschaft, wert);
     }
+#endif
 }

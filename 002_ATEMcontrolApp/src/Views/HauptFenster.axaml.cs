@@ -11,7 +11,7 @@ using ATEMcontrol.App.ViewModels;
 namespace ATEMcontrol.App.Views;
 
 // Datei-Dialog im echten Avalonia-Fenster.
-public class HauptFenster : Window
+public partial class HauptFenster : Window
 {
     public HauptFenster()
     {
@@ -121,9 +121,6 @@ public class HauptFenster : Window
     }
 
     // Der Schirm behaelt 16:9 und passt vollstaendig in die Buehne.
-    internal Grid? MultiviewBuehne;
-    internal Border? MultiviewSchirm;
-
     private void MultiviewBuehneGroesse(object? absender, SizeChangedEventArgs e)
     {
         if (MultiviewSchirm is null) return;
@@ -140,17 +137,4 @@ public class HauptFenster : Window
         MultiviewSchirm.Width = breite;
         MultiviewSchirm.Height = breite * 9.0 / 16.0;
     }
-
-#pragma warning disable CS8618, CS0162
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = NameScopeExtensions.FindNameScope(this);
-        MultiviewBuehne = nameScope?.Find<Grid>("MultiviewBuehne");
-        MultiviewSchirm = nameScope?.Find<Border>("MultiviewSchirm");
-    }
-#pragma warning restore CS8618, CS0162
 }

@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
-using ATEMcontrol.Core.Satz;
 
 namespace ATEMcontrol.App.Views
 {
