@@ -474,13 +474,14 @@ public sealed class HyperDeckConnection : IHyperDeckClient, IAsyncDisposable
     private async Task LeseSchleifeAsync(NetworkStream strom, CancellationToken abbruch)
     {
         var rohdaten = new byte[8192];
+        // Ein Zeichen kann über zwei Lesevorgänge verteilt ankommen; der Decoder hält den Rest.
+        var dekodierer = System.Text.Encoding.UTF8.GetDecoder();
+        var zeichen = new char[System.Text.Encoding.UTF8.GetMaxCharCount(rohdaten.Length)];
 
         try
         {
             while (!abbruch.IsCancellationRequested)
             {
-                // A multi-byte UTF-8 character split across two reads is decoded on its own,
-                // separately from its other half.
                 var gelesen = await strom.ReadAsync(rohdaten, abbruch);
                 // A read of zero bytes means the remote side closed the connection.
                 if (gelesen == 0)
@@ -491,7 +492,7 @@ public sealed class HyperDeckConnection : IHyperDeckClient, IAsyncDisposable
                     return;
                 }
 
-                VerarbeiteText(System.Text.Encoding.UTF8.GetString(rohdaten, 0, gelesen));
+                VerarbeiteText(new string(zeichen, 0, dekodierer.GetChars(rohdaten, 0, gelesen, zeichen, 0)));
             }
         }
         catch (OperationCanceledException)

@@ -157,6 +157,9 @@ public sealed class PanelConnection : IPanelClient, IAsyncDisposable
     private async Task LeseSchleifeAsync(NetworkStream strom, CancellationToken abbruch)
     {
         var rohdaten = new byte[8192];
+        // Ein Zeichen kann über zwei Lesevorgänge verteilt ankommen; der Decoder hält den Rest.
+        var dekodierer = Encoding.UTF8.GetDecoder();
+        var zeichen = new char[Encoding.UTF8.GetMaxCharCount(rohdaten.Length)];
         try
         {
             while (!abbruch.IsCancellationRequested)
@@ -168,7 +171,7 @@ public sealed class PanelConnection : IPanelClient, IAsyncDisposable
                     BehandleGegenstelleGetrennt();
                     return;
                 }
-                VerarbeiteText(Encoding.UTF8.GetString(rohdaten, 0, anzahl));
+                VerarbeiteText(new string(zeichen, 0, dekodierer.GetChars(rohdaten, 0, anzahl, zeichen, 0)));
             }
         }
         catch (OperationCanceledException) { }

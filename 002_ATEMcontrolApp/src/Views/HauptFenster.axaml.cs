@@ -15,6 +15,7 @@ public partial class HauptFenster : Window
 {
     public HauptFenster()
     {
+        VorlagenEintragen();
         InitializeComponent();
         // Die Verdrahtung passiert erst, wenn der DataContext da ist.
         DataContextChanged += (_, _) =>

@@ -1,0 +1,93 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+
+namespace ATEMcontrol.App.Views;
+
+/// <summary>
+/// Trägt die im Code gebauten Vorlagen unter ihrem Namen in die Ressourcen des Fensters ein,
+/// bevor die XAML geladen wird, so dass sie dort als <c>{StaticResource …}</c> stehen.
+/// </summary>
+public partial class HauptFenster
+{
+    /// <summary>
+    /// Was die Bauer von der XAML erwarten: das Fenster als Wurzel und als Ort, an dem
+    /// <c>StaticResourceExtension</c> nach Ressourcen sucht.
+    /// </summary>
+    private sealed class XamlDienste(HauptFenster fenster) : IServiceProvider, IRootObjectProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public object? GetService(Type art) => art.IsInstanceOfType(this) ? this : null;
+
+        public object RootObject => fenster;
+
+        public object IntermediateRootObject => fenster;
+
+        public IEnumerable<object> Parents => new object?[] { fenster, Application.Current }.OfType<object>();
+    }
+
+    private void VorlagenEintragen()
+    {
+        var dienste = new XamlDienste(this);
+        IDataTemplate Vorlage(Func<IServiceProvider, object> bauen) => new FuncDataTemplate<object>((_, _) => (Control)bauen(dienste));
+        ITemplate<Panel?> Leiste(Func<IServiceProvider, object> bauen) => new FuncTemplate<Panel?>(() => (Panel)bauen(dienste));
+
+        // Verbindungen
+        Resources["AtemEintrag"] = Vorlage(XamlClosure_2.Build_19);
+        Resources["VideohubEintrag"] = Vorlage(_ => AvaloniaXamlLoader.Load(new Uri("avares://ATEMcontrol.App/src/ATEMcontrol_App/Views/VerbindungsLeiste.axaml")));
+        Resources["SmartControlEintrag"] = Vorlage(_ => GeraetZeileBauen());
+        Resources["GeraeteEintrag"] = Vorlage(_ => BaueGeraeteEintrag());
+        Resources["MeldungsZeile"] = Vorlage(_ => BaueMeldungsZeile());
+        Resources["AtemLeiste"] = AtemLeisteVorlage();
+        Resources["VideohubLeiste"] = VideohubLeisteVorlage();
+        Resources["SmartControlLeiste"] = SmartControlLeisteVorlage();
+
+        // Mischer: Eingänge und Ausgänge, Macros, Tally, Multiview
+        Resources["ZeileMitStatus"] = Vorlage(_ => ZeileMitStatusBauen());
+        Resources["ZeileOhneStatus"] = Vorlage(_ => ZeileOhneStatusBauen());
+        Resources["AuxZeile"] = Vorlage(XamlClosure_2.Build_29);
+        Resources["QuellenEintrag"] = Vorlage(XamlClosure_2.Build_30);
+        Resources["ProgrammZeile"] = ProgrammZeilenVorlage;
+        Resources["ReiterLeiste"] = ReiterLeistenVorlage;
+        Resources["Reiter"] = ReiterVorlage;
+        Resources["KachelRaster"] = KachelVorlage;
+        Resources["MischerZeile"] = MischerZeileVorlage();
+        Resources["WaagrechtesPanel"] = WaagrechtesPanel();
+        Resources["UmbruchPanel"] = UmbruchPanel();
+        Resources["NamenEintrag"] = NamenVorlage();
+        Resources["TitelAnzahl"] = TitelAnzahlVorlage();
+
+        // SuperSource
+        Resources["FensterBearbeiten"] = Vorlage(XamlClosure_2.Build_53);
+        Resources["VorlagenKachel"] = Vorlage(XamlClosure_2.Build_48);
+        Resources["GrafikQuelle"] = Vorlage(_ => ErzeugeQuellenAuswahl());
+        Resources["WaagerechteQuellen"] = new FuncTemplate<Panel?>(ErzeugeWaagerechtesPanel);
+
+        // Streaming und Aufnahme, Übersicht, Schreibtisch
+        Resources["Build_54"] = Vorlage(XamlClosure_2.Build_54);
+        Resources["Build_55"] = Vorlage(XamlClosure_2.Build_55);
+        Resources["Build_56"] = Vorlage(XamlClosure_2.Build_56);
+        Resources["Build_57"] = Vorlage(XamlClosure_2.Build_57);
+        Resources["PlattenLeiste"] = Leiste(XamlClosure_2.Build_58);
+        Resources["PlattenChip"] = Vorlage(XamlClosure_2.Build_59);
+        Resources["InhaltsZeile"] = Vorlage(XamlClosure_2.Build_60);
+        Resources["SchreibtischZeile"] = Vorlage(XamlClosure_2.Build_61);
+        Resources["VerkabelungsZeile"] = Vorlage(XamlClosure_2.Build_62);
+
+        // Videohub
+        Resources["EingangsName"] = Vorlage(XamlClosure_2.Build_63);
+        Resources["AusgangsName"] = Vorlage(XamlClosure_2.Build_64);
+
+        // HyperDeck
+        Resources["GeraeteUmbruch"] = Leiste(XamlClosure_2.Build_65);
+        Resources["DeckReiter"] = Vorlage(XamlClosure_2.Build_66);
+        Resources["ClipZeile"] = Vorlage(XamlClosure_2.Build_67);
+        Resources["DeckBlock"] = Vorlage(GeraeteBlockBauen);
+        Resources["AufnahmeZeile"] = Vorlage(BaueAufnahmeZeile);
+        Resources["EinschubKarte"] = Vorlage(BaueEinschubKarte);
+
+        // Tastenbelegung
+        Resources["TastenZeile"] = Vorlage(_ => BaueZeile());
+    }
+}

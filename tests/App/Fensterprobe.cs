@@ -1,0 +1,34 @@
+using ATEMcontrol.App;
+using ATEMcontrol.App.ViewModels;
+using ATEMcontrol.App.Views;
+using ATEMcontrol.Kern.Einstellungen;
+using ATEMcontrol.Kern.Simulator;
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(ATEMcontrol.Tests.App.Fensterprobe))]
+
+namespace ATEMcontrol.Tests.App;
+
+/// <summary>Die App ohne Bildschirm, und ein Fenster mit eigenem Ablageort je Test.</summary>
+public static class Fensterprobe
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<ATEMcontrol.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Ein leerer Ordner für Einstellungen und Simulatoren.</summary>
+    public static string NeuerOrdner() => Directory.CreateTempSubdirectory("atemcontrol-test").FullName;
+
+    /// <summary>Das Modell, wie die App es baut, nur mit Ablage im Ordner.</summary>
+    public static HauptFensterModell Modell(string ordner) =>
+        new(new Einstellungsspeicher(Path.Combine(ordner, "einstellungen.json")),
+            new SimulatorSpeicher(Path.Combine(ordner, "simulatoren")));
+
+    /// <summary>Das Hauptfenster mit dem Modell, gezeigt.</summary>
+    public static HauptFenster Fenster(HauptFensterModell modell)
+    {
+        var fenster = new HauptFenster { DataContext = modell };
+        fenster.Show();
+        return fenster;
+    }
+}
