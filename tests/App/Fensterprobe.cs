@@ -7,6 +7,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(ATEMcontrol.Tests.App.Fensterprobe))]
+// Die Sprache ist für das ganze Programm eine: Tests, die sie umstellen, laufen nicht neben anderen.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ATEMcontrol.Tests.App;
 

@@ -129,6 +129,8 @@ public partial class HauptFensterModell : ObservableObject
             _speicher.Schreib(_merkzettel);
         }
 
+        Localization.Shared.Language = _merkzettel.Sprache;
+
         Schreibtisch = new SchreibtischModell(_merkzettel.Schreibtisch,
             einstellungen => Merke(_merkzettel with { Schreibtisch = einstellungen }));
         SuperSource = new SuperSourceSeiteModell();
@@ -517,6 +519,7 @@ public partial class HauptFensterModell : ObservableObject
             if (value is null || value.Wert == Localization.Shared.Language) { return; }
             _sprache = value;
             Localization.Shared.Language = value.Wert;
+            Merke(_merkzettel with { Sprache = value.Wert });
             OnPropertyChanged(nameof(Sprache));
         }
     }

@@ -1,0 +1,75 @@
+using ATEMcontrol.App.ViewModels;
+using ATEMcontrol.Kern.Sprache;
+using Avalonia.Headless.XUnit;
+
+namespace ATEMcontrol.Tests.App;
+
+/// <summary>Die Seite Verbindungen: Geräte anlegen, sichern, wiederfinden, übertragen.</summary>
+public class VerbindungenTests
+{
+    private static async Task Warte(Func<bool> bis)
+    {
+        for (var i = 0; i < 200 && !bis(); i++) await Task.Delay(25);
+        Assert.True(bis());
+    }
+
+    [AvaloniaFact]
+    public void AngelegteGeraeteKommenNachDemNeustartWieder()
+    {
+        var ordner = Fensterprobe.NeuerOrdner();
+        var modell = Fensterprobe.Modell(ordner);
+        modell.Atems.SimulatorAnlegenCommand.Execute(null);
+        modell.Videohubs.SimulatorAnlegenCommand.Execute(null);
+        modell.SmartControls.GeraetAnlegenCommand.Execute(null);
+        modell.Videohubs.Geraete[0].EigenerName = "Bühne";
+
+        var wieder = Fensterprobe.Modell(ordner);
+
+        Assert.True(wieder.Atems.Geraete.Single().IstSimulator);
+        Assert.Equal("Bühne", wieder.Videohubs.Geraete.Single().EigenerName);
+        Assert.False(wieder.SmartControls.Geraete.Single().IstSimulator);
+    }
+
+    [AvaloniaFact]
+    public async Task PlanungDesSimulatorsWirdAufDenMischerUebertragen()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        modell.Atems.SimulatorAnlegenCommand.Execute(null);
+        modell.Atems.GeraetAnlegenCommand.Execute(null);
+        var simulator = modell.Atems.Geraete[0];
+        var mischer = modell.Atems.Geraete[1];
+        await simulator.VerbindenCommand.ExecuteAsync(null);
+        await mischer.VerbindenCommand.ExecuteAsync(null);
+        var quelle = simulator.Quellen.First();
+        quelle.Name = "Kanzel";
+        quelle.NameUebernehmenCommand.Execute(null);
+        await Warte(() => quelle.NameImMischer == "Kanzel");
+
+        modell.Atems.Waehle(simulator);
+        modell.Atems.Ziel = mischer;
+        await modell.Atems.UebertragenCommand.ExecuteAsync(null);
+
+        Assert.True(modell.Atems.ZeigtBericht, modell.Atems.Meldung);
+        Assert.Equal("Kanzel", mischer.Quellen.First(q => q.Nummer == quelle.Nummer).NameImMischer);
+    }
+
+    [AvaloniaFact]
+    public void GewaehlteSpracheKommtBeimNaechstenStartWieder()
+    {
+        var ordner = Fensterprobe.NeuerOrdner();
+        var modell = Fensterprobe.Modell(ordner);
+        try
+        {
+            modell.Sprache = modell.Sprachen.Single(s => s.Wert == AppLanguage.Fr);
+            Localization.Shared.Language = AppLanguage.De;
+
+            Fensterprobe.Modell(ordner);
+
+            Assert.Equal(AppLanguage.Fr, Localization.Shared.Language);
+        }
+        finally
+        {
+            Localization.Shared.Language = AppLanguage.De;
+        }
+    }
+}
