@@ -1,21 +1,48 @@
 using ATEMcontrol.App.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Logging;
 
 namespace ATEMcontrol.Tests.App;
 
 public class HauptFensterTests
 {
-    [AvaloniaFact]
-    public void JedeSeiteWirdDurchZeigeSichtbar()
+    /// <summary>Sammelt, was die Bindungen des Fensters melden.</summary>
+    private sealed class Bindungsfehler : ILogSink
     {
-        var fenster = Fensterprobe.Fenster(Fensterprobe.Modell(Fensterprobe.NeuerOrdner()));
-        var modell = (HauptFensterModell)fenster.DataContext!;
+        public List<string> Meldungen { get; } = new();
+
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Meldungen.Add(messageTemplate);
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues) =>
+            Meldungen.Add(string.Join(" | ", new[] { messageTemplate }.Concat(propertyValues.Select(w => $"{w}"))));
+    }
+
+    [AvaloniaFact]
+    public async Task JedeSeiteWirdDurchZeigeSichtbarOhneBindungsfehler()
+    {
+        var fehler = new Bindungsfehler();
+        Logger.Sink = fehler;
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        var fenster = Fensterprobe.Fenster(modell);
+        modell.Atems.SimulatorAnlegenCommand.Execute(null);
+        modell.Videohubs.SimulatorAnlegenCommand.Execute(null);
+        modell.SmartControls.SimulatorAnlegenCommand.Execute(null);
+        await modell.Atems.Geraete[0].VerbindenCommand.ExecuteAsync(null);
+        await modell.Videohubs.Geraete[0].VerbindenCommand.ExecuteAsync(null);
+        await modell.SmartControls.Geraete[0].VerbindenCommand.ExecuteAsync(null);
+
         foreach (var seite in Enum.GetValues<Seite>())
         {
             modell.ZeigeCommand.Execute(seite);
+            fenster.UpdateLayout();
             foreach (var andere in Enum.GetValues<Seite>())
                 Assert.Equal(andere == seite, fenster.FindControl<Control>("Seite" + andere)!.IsVisible);
         }
+        Logger.Sink = null;
+
+        Assert.True(fehler.Meldungen.Count == 0, string.Join("\n", fehler.Meldungen));
     }
 }
