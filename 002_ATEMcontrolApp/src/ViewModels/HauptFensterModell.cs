@@ -68,7 +68,7 @@ public partial class HauptFensterModell : ObservableObject
     public SuperSourceSeiteModell SuperSource { get; }
     public MultiviewSeiteModell Multiview { get; }
     public StreamAufnahmeSeiteModell StreamAufnahme { get; }
-    public HyperDeckSeiteModell HyperDeck { get; } = new();
+    public HyperDeckSeiteModell HyperDeck { get; }
     public SchreibtischModell Schreibtisch { get; }
     public SichernSeiteModell Sichern { get; }
     public StreamingBridgeSeiteModell StreamingBridge { get; } = new();
@@ -141,6 +141,7 @@ public partial class HauptFensterModell : ObservableObject
         Atems = new AtemListeModell(null, aufOberflaeche, _simulatoren);
         Videohubs = new VideohubListeModell(sichtbareVerbindungBauen, aufOberflaeche, _simulatoren);
         SmartControls = new SmartControlListeModell(null, aufOberflaeche, _simulatoren);
+        HyperDeck = new HyperDeckSeiteModell(null, aufOberflaeche, _simulatoren);
 
         Atems.PropertyChanged += (_, e) =>
         {

@@ -222,6 +222,11 @@ public partial class HyperDeckSeiteModell : ObservableObject
             if (e.PropertyName is nameof(HyperDeckGeraetModell.Verbunden)
                                or nameof(HyperDeckGeraetModell.FernsteuerungFrei))
                 MeldeSichtbarkeit();
+            // Name, Kürzel und Simulator-Modell gehören zum gespeicherten Eintrag.
+            if (e.PropertyName is nameof(HyperDeckGeraetModell.EigenerName)
+                               or nameof(HyperDeckGeraetModell.Kuerzel)
+                               or nameof(HyperDeckGeraetModell.SimModellWahl))
+                MeldeAdressen();
         };
         // The device is added only after its handlers are attached, so a change it reports while
         // being added still updates the count and the visibility flags.
@@ -229,6 +234,8 @@ public partial class HyperDeckSeiteModell : ObservableObject
         // This must follow Add: KannHinzufuegen, LeereListe and the count are all read from
         // Geraete.Count.
         NachListenaenderung();
+        // Beim Laden der Einstellungen hört noch niemand zu, so wird nur ein neues Gerät gespeichert.
+        MeldeAdressen();
 
         // Only the first device added to an empty selection is picked automatically; later
         // additions leave the current choice alone.

@@ -105,11 +105,11 @@ public partial class HauptFenster : global::Avalonia.Controls.Window
             var bereitstellen = new Button();
             raster.Children.Add(bereitstellen);
             Grid.SetColumn(bereitstellen, 3);
-            bereitstellen.Content = new SatzExtension("Bereitstellen").ProvideValue(param);
+            bereitstellen.Bind(ContentControl.ContentProperty, (IBinding)new SatzExtension("Bereitstellen").ProvideValue(param));
             bereitstellen.FontSize = 11d;
             bereitstellen.Padding = new Thickness(9d, 3d, 9d, 3d);
             bereitstellen.Margin = new Thickness(0d, 0d, 6d, 0d);
-            ToolTip.SetTip(bereitstellen, new SatzExtension("Setzt den Anfang dieses Clips bereit, ohne abzuspielen.").ProvideValue(param));
+            bereitstellen.Bind(ToolTip.TipProperty, (IBinding)new SatzExtension("Setzt den Anfang dieses Clips bereit, ohne abzuspielen.").ProvideValue(param));
             bereitstellen.Bind(Button.CommandProperty, new Binding("StelleBereitCommand"));
 
             var spielen = new Button();
@@ -118,7 +118,7 @@ public partial class HauptFenster : global::Avalonia.Controls.Window
             spielen.Content = "\u25B6";
             spielen.FontSize = 11d;
             spielen.Padding = new Thickness(9d, 3d, 9d, 3d);
-            ToolTip.SetTip(spielen, new SatzExtension("Diesen Clip abspielen.").ProvideValue(param));
+            spielen.Bind(ToolTip.TipProperty, (IBinding)new SatzExtension("Diesen Clip abspielen.").ProvideValue(param));
             spielen.Bind(Button.CommandProperty, new Binding("SpieleCommand"));
 
             return zeile;
