@@ -1,5 +1,6 @@
 using ATEMcontrol.Geraete;
 using ATEMcontrol.Kern.Panel;
+using ATEMcontrol.Kern.Simulator;
 
 namespace ATEMcontrol.Tests.Netz;
 
@@ -49,8 +50,10 @@ public sealed class PanelNetzTests : IAsyncLifetime
     [Fact(Timeout = 10_000)]
     public async Task Nach_einem_NAK_gehen_die_Quittungen_weiter_auf()
     {
+        // Das Gerät hat nur noch 2 × 2 Tasten; der Client kennt noch die 48 vom Verbinden.
+        _geraet.Panel.ModellWechseln(PanelModelle.FreieEingabe(2, 2));
         var fehler = await Assert.ThrowsAsync<PanelClientException>(
-            () => _panel.SetButtonPortAsync(99, PanelLevel.A, 1));
+            () => _panel.SetButtonPortAsync(10, PanelLevel.A, 1));
         Assert.Equal(PanelClientErrorKind.CommandRejected, fehler.Kind);
 
         await _panel.SetDestinationBacklightAsync(10);
@@ -61,8 +64,9 @@ public sealed class PanelNetzTests : IAsyncLifetime
     public async Task Eine_unbekannte_Taste_wird_abgelehnt()
     {
         // Das Panel hat 8 × 6 Tasten, von 0 an gezählt.
-        await Assert.ThrowsAsync<PanelClientException>(
+        var fehler = await Assert.ThrowsAsync<PanelClientException>(
             () => _panel.SetButtonKindAsync(48, PanelButtonKind.Source));
+        Assert.Equal(PanelClientErrorKind.UnknownButton, fehler.Kind);
 
         Assert.DoesNotContain(_geraet.Panel.Stand.Buttons, t => t.Index == 48);
         Assert.DoesNotContain(_panel.CurrentSnapshot.Buttons, t => t.Index == 48);

@@ -104,6 +104,7 @@ public sealed class PanelConnection : IPanelClient, IAsyncDisposable
 
     public async Task SetButtonKindAsync(int index, PanelButtonKind kind)
     {
+        PruefeTaste(index);
         // Other has no wire value, since RawValue would emit "?", so it is refused before anything
         // is sent.
         if (kind == PanelButtonKind.Other)
@@ -113,9 +114,23 @@ public sealed class PanelConnection : IPanelClient, IAsyncDisposable
             PanelCommandEncoder.SetButtonKind(index, kind));
     }
 
-    public Task SetButtonPortAsync(int index, PanelLevel level, int port) =>
-        SendeUndWarteAufQuittung(
+    public async Task SetButtonPortAsync(int index, PanelLevel level, int port)
+    {
+        PruefeTaste(index);
+        await SendeUndWarteAufQuittung(
             PanelCommandEncoder.SetButtonPort(index, level, port));
+    }
+
+    /// <summary>
+    /// A button the connected panel did not report fails as UnknownButton before anything is
+    /// sent; without a connection sending reports NotConnected instead.
+    /// </summary>
+    private void PruefeTaste(int index)
+    {
+        lock (_schloss)
+            if (_zustand is SwitcherConnectionState.Connected && _stand.Buttons.All(t => t.Index != index))
+                throw PanelClientException.UnknownButton(index);
+    }
 
     public Task SetTakeModeAsync(int value) =>
         SendeUndWarteAufQuittung(PanelCommandEncoder.SetSetting("Take mode", value));

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
@@ -103,7 +104,7 @@ public partial class HauptFenster : Window
             Margin = new Thickness(0, 0, 8, 4)
         };
         modell.Bind(ItemsControl.ItemsSourceProperty, new Binding("SimModelle"));
-        modell.Bind(ComboBox.SelectedItemProperty, new Binding("SimModell"));
+        modell.Bind(ComboBox.SelectedItemProperty, new Binding("SimModell") { Converter = new OhneLeereWahl() });
         modell.Bind(Visual.IsVisibleProperty, new Binding("ZeigtModellwahl"));
         kopf.Children.Add(modell);
 
@@ -273,6 +274,18 @@ public partial class HauptFenster : Window
         meldung.Child = fehler;
 
         return zeile;
+    }
+
+    /// <summary>
+    /// The model list holds only the known models. A free grid is none of them, so the list finds
+    /// no item and writes null back; that null must not replace the grid on the page.
+    /// </summary>
+    private sealed class OhneLeereWahl : IValueConverter
+    {
+        public object? Convert(object? wert, Type ziel, object? parameter, CultureInfo kultur) => wert;
+
+        public object? ConvertBack(object? wert, Type ziel, object? parameter, CultureInfo kultur) =>
+            wert ?? BindingOperations.DoNothing;
     }
 
 #if false // Steht auch in HauptFenster.12.axaml.cs.
