@@ -501,6 +501,7 @@ public partial class HauptFensterModell : ObservableObject
         // missing one leaves the page as it is.
         if (seite == Seite.SuperSource && Atem is { Verbunden: true }) { SuperSource.LadeAsync(); }
         if (seite == Seite.StreamingUndAufnahme && Atem is { Verbunden: true }) { StreamAufnahme.LadeAsync(); }
+        if (seite == Seite.Multiview && Atem is { Verbunden: true }) { Multiview.LadeAsync(); }
 
         if (seite == Seite.HyperDeck) { HyperDeck.AktualisiereZaehlung(); }
 

@@ -1,0 +1,181 @@
+using ATEMcontrol.App.ViewModels;
+using ATEMcontrol.Kern.Atem;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+
+namespace ATEMcontrol.Tests.App;
+
+/// <summary>Eingänge und Ausgänge, Macros, Tally und Multiview am gewählten Mischer.</summary>
+public class SchaltseitenTests
+{
+    /// <summary>Ein Mischer im Testbetrieb (die Attrappe), angelegt, gewählt und verbunden.</summary>
+    private static async Task<AtemSeiteModell> Verbinde(HauptFensterModell modell, bool simulator = false)
+    {
+        if (simulator) modell.Atems.SimulatorAnlegenCommand.Execute(null);
+        else modell.Atems.GeraetAnlegenCommand.Execute(null);
+        var atem = modell.Atem!;
+        await atem.VerbindenCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        return atem;
+    }
+
+    [AvaloniaFact]
+    public async Task Namen_gehen_mit_Eingabetaste_und_Verlassen_an_den_Mischer()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        var fenster = Fensterprobe.Fenster(modell);
+        var atem = await Verbinde(modell);
+        modell.ZeigeCommand.Execute(Seite.EingaengeUndAusgaenge);
+        fenster.UpdateLayout();
+        var felder = fenster.FindControl<Control>("SeiteEingaengeUndAusgaenge")!.GetVisualDescendants()
+            .OfType<TextBox>().Where(t => t.DataContext is QuellenZeile { Nummer: 3 }).ToList();
+
+        felder[0].Focus();
+        felder[0].Text = "Bühne";
+        fenster.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.True(felder[1].IsFocused);
+        felder[1].Text = "Bü";
+        felder[0].Focus();
+        Dispatcher.UIThread.RunJobs();
+
+        var zeile = atem.Quellen.Single(q => q.Nummer == 3);
+        Assert.Equal(("Bühne", "Bü"), (zeile.NameImMischer, zeile.KurzNameImMischer));
+    }
+
+    [AvaloniaFact]
+    public async Task Ein_zu_langer_Name_wird_abgewiesen_und_gemeldet()
+    {
+        var atem = await Verbinde(Fensterprobe.Modell(Fensterprobe.NeuerOrdner()));
+        var zeile = atem.Quellen.Single(q => q.Nummer == 4);
+
+        zeile.Name = "Ein viel zu langer Name";
+        zeile.NameUebernehmenCommand.Execute(null);
+
+        Dispatcher.UIThread.RunJobs();
+        Assert.StartsWith("Quelle 4:", atem.Fehler);
+        Assert.Equal("Kamera 4", zeile.NameImMischer);
+    }
+
+    [AvaloniaFact]
+    public async Task Aux_wird_umgestellt()
+    {
+        var atem = await Verbinde(Fensterprobe.Modell(Fensterprobe.NeuerOrdner()));
+
+        var gemeldet = new List<AtemClientEvent>();
+        atem.MischerMeldet += gemeldet.Add;
+        var aux = atem.Ausgaenge.Single(a => a.Nummer == 8001);
+
+        aux.GewaehlteQuelle = atem.Quellen.Single(q => q.Nummer == 1000);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(new AtemClientEvent.InputChanged(8001), gemeldet);
+        Assert.Null(atem.Fehler);
+        Assert.Equal(1000, aux.GewaehlteQuelle?.Nummer);
+    }
+
+    [AvaloniaFact]
+    public async Task Macro_laeuft_in_Schleife_und_haelt_an()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        var atem = await Verbinde(modell);
+        modell.ZeigeCommand.Execute(Seite.Macros);
+
+        atem.MacroWiederholt = true;
+        atem.Macros[1].StartenCommand.Execute(null);
+        var frist = DateTime.UtcNow.AddSeconds(5);
+        while (!atem.Macros[1].Laeuft && DateTime.UtcNow < frist) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.Equal("Macro 2 läuft (Wiederholung)", atem.MacroZustand);
+
+        await atem.MacroAnhaltenCommand.ExecuteAsync(null);
+        Assert.False(atem.Macros[1].Laeuft);
+        Assert.Equal("Kein Macro aktiv", atem.MacroZustand);
+        Assert.True(atem.MacroWiederholt);
+    }
+
+    [AvaloniaFact]
+    public async Task Tally_zeigt_Programm_und_Vorschau()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        await Verbinde(modell);
+
+        Assert.Equal([1L], modell.Atem!.Quellen.Where(q => q.AufProgramm).Select(q => q.Nummer));
+        Assert.Equal([2L], modell.Atem.Quellen.Where(q => q.AufVorschau).Select(q => q.Nummer));
+    }
+
+    [AvaloniaFact]
+    public async Task Multiview_Fenster_Quelle_Einblendungen_und_Viertel()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        await Verbinde(modell);
+        modell.ZeigeCommand.Execute(Seite.Multiview);
+        var seite = modell.Multiview;
+
+        var zeile = seite.Viertel.SelectMany(v => v.Kleine).First(z => !z.IstFest);
+        zeile.Quelle = zeile.MoeglicheQuellen.Single(q => q.Nummer == 1000);
+        await seite.AlleNamenCommand.ExecuteAsync(null);
+        await seite.ViertelUmschaltenCommand.ExecuteAsync("or");
+
+        await seite.LadeAsync();
+        var zeilen = seite.Viertel.SelectMany(v => v.Kleine).ToList();
+        Assert.Equal(1000, zeilen.Single(z => z.Nummer == zeile.Nummer).Quelle.Nummer);
+        Assert.All(zeilen, z => Assert.False(z.ZeigtNamen));
+        Assert.True(seite.ViertelObenRechtsKlein);
+    }
+
+    [AvaloniaFact]
+    public async Task Multiview_Randfarbe_erst_ganz_getippt_Tausch_und_Deckkraft()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        await Verbinde(modell);
+        modell.ZeigeCommand.Execute(Seite.Multiview);
+        var seite = modell.Multiview;
+
+        seite.Randfarbe = "#FF00";
+        await seite.LadeAsync();
+        Assert.Equal("#FFFFFF", seite.Randfarbe);
+        seite.Randfarbe = "#FF0000";
+        seite.ProgrammVorschauGetauscht = true;
+        seite.Pegeldeckkraft = 0.5;
+
+        await seite.LadeAsync();
+        Assert.Equal(("#FF0000", true, 0.5), (seite.Randfarbe, seite.ProgrammVorschauGetauscht, seite.Pegeldeckkraft));
+    }
+
+    [AvaloniaFact]
+    public async Task Kleine_Multiview_Fenster_haben_eine_Quellenwahl()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        var fenster = Fensterprobe.Fenster(modell);
+        await Verbinde(modell);
+        modell.ZeigeCommand.Execute(Seite.Multiview);
+        fenster.UpdateLayout();
+
+        var wahlen = fenster.FindControl<Control>("MultiviewSchirm")!.GetVisualDescendants()
+            .OfType<ComboBox>().Count(c => c.IsEffectivelyVisible && c.SelectedItem is QuellenWahl);
+        Assert.Equal(modell.Multiview.Viertel.SelectMany(v => v.IstKlein ? v.Kleine : new[] { v.Gross! }).Count(z => !z.IstFest), wahlen);
+    }
+
+    [AvaloniaFact]
+    public async Task Simulator_zeigt_alle_Multiview_Fenster_mit_Quelle()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        var fenster = Fensterprobe.Fenster(modell);
+        await Verbinde(modell, simulator: true);
+        modell.ZeigeCommand.Execute(Seite.Multiview);
+        fenster.UpdateLayout();
+
+        var schirm = fenster.FindControl<Border>("MultiviewSchirm")!;
+        var zeilen = modell.Multiview.Viertel.SelectMany(v => v.Kleine).ToList();
+        Assert.Equal(10, zeilen.Count);
+        Assert.All(zeilen.Where(z => !z.IstFest), z => Assert.NotNull(z.Quelle));
+        var wahlen = schirm.GetVisualDescendants().OfType<ComboBox>().Where(c => c.IsEffectivelyVisible && c.SelectedItem is QuellenWahl).ToList();
+        Assert.Equal(8, wahlen.Count);
+        Assert.All(wahlen, w => Assert.True(w.TranslatePoint(new(0, 0), schirm)!.Value.Y < schirm.Bounds.Height));
+    }
+}
