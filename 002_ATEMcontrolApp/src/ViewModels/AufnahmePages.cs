@@ -3,9 +3,11 @@ namespace ATEMcontrol.App.ViewModels;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Threading;
 using System.Threading.Tasks;
 using ATEMcontrol.Kern.Atem;
 using ATEMcontrol.Kern.Sprache;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -389,6 +391,10 @@ public sealed partial class StreamAufnahmeSeiteModell : ObservableObject
     private AtemSeiteModell? _atem;
     private int _epoche;
 
+    /// <summary>Liest den Status neu, solange etwas läuft: der Mischer nennt die Dauer nur auf
+    /// Nachfrage.</summary>
+    private Timer? _uhr;
+
     /// <summary>Die Streaming-Tafel.</summary>
     public StreamTafel Streaming { get; }
 
@@ -484,6 +490,59 @@ public sealed partial class StreamAufnahmeSeiteModell : ObservableObject
         if (e.PropertyName == nameof(TransportTafel.Faehig) || string.IsNullOrEmpty(e.PropertyName))
         {
             MeldeAbhaengige();
+        }
+
+        if (e.PropertyName == nameof(StreamTafel.ZeigtStoppen))
+        {
+            StelleUhr();
+        }
+    }
+
+    /// <summary>Die Uhr läuft, solange Streaming oder Aufnahme läuft, und tickt jede Sekunde.</summary>
+    private void StelleUhr()
+    {
+        if (!Streaming.ZeigtStoppen && !Aufnahme.ZeigtStoppen)
+        {
+            _uhr?.Dispose();
+            _uhr = null;
+        }
+        else
+        {
+            // The timer fires on a thread-pool thread, so each tick is posted to the UI thread.
+            _uhr ??= new Timer(_ => Dispatcher.UIThread.Post(() => _ = StatusNeuLesenAsync()),
+                null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+        }
+    }
+
+    private async Task StatusNeuLesenAsync()
+    {
+        if (KlientJetzt() is not { } klient)
+        {
+            return;
+        }
+
+        try
+        {
+            var stream = Streaming.ZeigtStoppen ? await klient.FetchStreamingStatusAsync() : null;
+            var aufnahme = Aufnahme.ZeigtStoppen ? await klient.FetchRecordingStatusAsync() : null;
+            // A result from a switcher that was swapped out meanwhile is dropped.
+            if (!ReferenceEquals(klient, KlientJetzt()))
+            {
+                return;
+            }
+
+            if (stream is not null)
+            {
+                Streaming.StatusVomMischer(stream);
+            }
+
+            if (aufnahme is not null)
+            {
+                Aufnahme.StatusVomMischer(aufnahme);
+            }
+        }
+        catch (AtemClientException)
+        {
         }
     }
 
@@ -581,7 +640,7 @@ public sealed partial class StreamAufnahmeSeiteModell : ObservableObject
 /// </summary>
 public sealed partial class StreamingBridgeSeiteModell : ObservableObject
 {
-    /// <summary>Wer ATEM Setup startet; fehlt er, tut die Schaltfläche nichts.</summary>
+    /// <summary>Wer ATEM Setup startet; fehlt er (außer unter Windows), sagt die Schaltfläche das.</summary>
     public IAtemSetupStarter? Starter { get; set; }
 
     /// <summary>Die Meldung zum letzten Öffnen.</summary>
@@ -603,6 +662,7 @@ public sealed partial class StreamingBridgeSeiteModell : ObservableObject
     {
         if (Starter is not { } starter)
         {
+            (Meldung, MeldungIstFehler) = (Localization.L("ATEM Setup lässt sich nur unter Windows öffnen."), true);
             return;
         }
 
