@@ -133,7 +133,9 @@ public partial class HauptFensterModell : ObservableObject
 
         Schreibtisch = new SchreibtischModell(_merkzettel.Schreibtisch,
             einstellungen => Merke(_merkzettel with { Schreibtisch = einstellungen }));
-        SuperSource = new SuperSourceSeiteModell();
+        // Die gemerkten Quellen je Vorlage liegen neben den übrigen Einstellungen.
+        SuperSource = new SuperSourceSeiteModell(null, new ATEMcontrol.Kern.SuperSource.VorlagenQuellenSpeicher(
+            Path.Combine(Path.GetDirectoryName(_speicher.Pfad) ?? ".", "vorlagen-quellen.json")));
         Multiview = new MultiviewSeiteModell();
         StreamAufnahme = new StreamAufnahmeSeiteModell();
         Sichern = new SichernSeiteModell();
