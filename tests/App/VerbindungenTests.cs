@@ -7,12 +7,6 @@ namespace ATEMcontrol.Tests.App;
 /// <summary>Die Seite Verbindungen: Geräte anlegen, sichern, wiederfinden, übertragen.</summary>
 public class VerbindungenTests
 {
-    private static async Task Warte(Func<bool> bis)
-    {
-        for (var i = 0; i < 200 && !bis(); i++) await Task.Delay(25);
-        Assert.True(bis());
-    }
-
     [AvaloniaFact]
     public void AngelegteGeraeteKommenNachDemNeustartWieder()
     {
@@ -43,7 +37,7 @@ public class VerbindungenTests
         var quelle = simulator.Quellen.First();
         quelle.Name = "Kanzel";
         quelle.NameUebernehmenCommand.Execute(null);
-        await Warte(() => quelle.NameImMischer == "Kanzel");
+        await ATEMcontrol.Tests.Netz.Warten.BisAsync(() => quelle.NameImMischer == "Kanzel");
 
         modell.Atems.Waehle(simulator);
         modell.Atems.Ziel = mischer;
