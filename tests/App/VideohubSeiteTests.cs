@@ -1,4 +1,5 @@
 using ATEMcontrol.App.ViewModels;
+using ATEMcontrol.Kern.Sprache;
 using ATEMcontrol.Kern.Videohub;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -74,5 +75,28 @@ public class VideohubSeiteTests
 
         Assert.Equal(4, hub.Ausgaenge.Count);
         Assert.Equal("Videohub 8x4", Fensterprobe.Modell(ordner).Videohub!.SimModell.Name);
+    }
+
+    [AvaloniaFact]
+    public async Task Zustand_und_Geraet_stehen_in_der_gewaehlten_Sprache()
+    {
+        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
+        modell.Sprache = modell.Sprachen.Single(s => s.Wert == AppLanguage.En);
+        try
+        {
+            modell.Videohubs.SimulatorAnlegenCommand.Execute(null);
+            var hub = modell.Videohub!;
+            Assert.Equal("Not connected", hub.Zustand);
+
+            await hub.VerbindenCommand.ExecuteAsync(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal("Connected", hub.Zustand);
+            Assert.Contains(" inputs · ", hub.Geraet);
+        }
+        finally
+        {
+            Localization.Shared.Language = AppLanguage.De;
+        }
     }
 }

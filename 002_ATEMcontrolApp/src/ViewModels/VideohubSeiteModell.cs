@@ -31,7 +31,7 @@ public partial class VideohubSeiteModell : ObservableObject
     /// </summary>
     public Action<string>? AdresseHatGeklappt { get; set; }
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(Anzeigename))] private string _adresse = "192.168.0.73";
-    [ObservableProperty] private string _zustand = "Nicht verbunden";
+    [ObservableProperty] private string _zustand = Localization.L("Nicht verbunden");
     [ObservableProperty] private string? _fehler;
     [ObservableProperty] private string _geraet = "";
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(KannAusstattungAbnehmen))] private bool _verbunden;
@@ -252,7 +252,7 @@ public partial class VideohubSeiteModell : ObservableObject
         try
         {
             var geraet = await _verbindung.ConnectAsync(Adresse.Trim(), 9990, abbruch);
-            Geraet = $"{geraet.ModelName} · {geraet.InputCount} Eingänge · {geraet.OutputCount} Ausgänge";
+            Geraet = Localization.L("%1$@ · %2$@ Eingänge · %3$@ Ausgänge", geraet.ModelName, geraet.InputCount, geraet.OutputCount);
             if (!Simulator) AdresseHatGeklappt?.Invoke(Adresse);
             if (!IstSimulator) EintragGeaendert?.Invoke();
             // The state is read back from the client rather than assumed from a successful
@@ -274,7 +274,7 @@ public partial class VideohubSeiteModell : ObservableObject
         switch (e)
         {
             case VideohubClientEvent.ConnectionStateChanged s:
-                Zustand = s.State.Beschreibung;
+                Zustand = Localization.L(s.State.Beschreibung);
                 Verbunden = s.State.IstVerbunden;
                 break;
             case VideohubClientEvent.SnapshotChanged s:
