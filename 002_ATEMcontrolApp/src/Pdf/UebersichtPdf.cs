@@ -331,10 +331,10 @@ namespace ATEMcontrol.App.Pdf
             return null;
         }
 
-        /// <summary>Jedes Kriterium landet auf einer der beiden Schriften; wo MigraDoc die Fettschrift verlangt,
-        /// kommt sie von <see cref="_fett"/>.</summary>
         public string DefaultFontName => Normal;
 
+        /// <summary>Jedes Kriterium landet auf einer der beiden Schriften; wo MigraDoc die Fettschrift verlangt,
+        /// kommt sie von <see cref="_fett"/>.</summary>
         public FontResolverInfo? ResolveTypeface(string familyName, bool isBold, bool isItalic)
             => Gefunden ? new FontResolverInfo(isBold ? Fett : Normal) : null;
 

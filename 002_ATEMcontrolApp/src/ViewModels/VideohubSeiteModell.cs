@@ -52,22 +52,7 @@ public partial class VideohubSeiteModell : ObservableObject
     /// Die Ausstattung aller verfügbaren Modelle (Produktakte 3.3).
     /// </summary>
     public IReadOnlyList<VideohubModell> SimModelle { get; } = VideohubModelle.Alle;
-    private VideohubModell _simModell = VideohubModelle.Voreinstellung;
-
-    /// <summary>
-    /// The model list cannot show a free port count and hands null back for it; null is ignored, so
-    /// the model stays.
-    /// </summary>
-    public VideohubModell SimModell
-    {
-        get => _simModell;
-        set
-        {
-            if (value is null || !SetProperty(ref _simModell, value)) return;
-            OnPropertyChanged(nameof(Anzeigename));
-            OnSimModellChanged(value);
-        }
-    }
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(Anzeigename))] private VideohubModell _simModell = VideohubModelle.Voreinstellung;
     [ObservableProperty] private string _eingaengeText = VideohubModelle.Voreinstellung.InputCount.ToString();
     [ObservableProperty] private string _ausgaengeText = VideohubModelle.Voreinstellung.OutputCount.ToString();
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(ZeigtModellwahl))] [NotifyPropertyChangedFor(nameof(ZeigtFreiePortzahl))] private bool _eigenePortzahl;
@@ -157,7 +142,7 @@ public partial class VideohubSeiteModell : ObservableObject
         Geraet = "";
     }
 
-    private void OnSimModellChanged(VideohubModell value)
+    partial void OnSimModellChanged(VideohubModell value)
     {
         EingaengeText = value.InputCount.ToString();
         AusgaengeText = value.OutputCount.ToString();

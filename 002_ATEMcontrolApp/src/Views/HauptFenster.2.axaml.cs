@@ -18,7 +18,11 @@ namespace ATEMcontrol.App.Views
       new FuncDataTemplate<VideohubListeModell>((modell, namen) => GeraeteLeiste<VideohubSeiteModell>());
 
     private IDataTemplate SmartControlLeisteVorlage() =>
-      new FuncDataTemplate<SmartControlListeModell>((modell, namen) => GeraeteLeiste<SmartControlSeiteModell>());
+      new FuncDataTemplate<SmartControlListeModell>((modell, namen) => BaueSmartControlLeiste());
+
+    // The bar is the window resource "SmartControlTafel" in HauptFenster.axaml.
+    private Control BaueSmartControlLeiste() =>
+      ((IDataTemplate)Resources["SmartControlTafel"]!).Build(null)!;
 
     /// <summary>
     /// Builds a wrapping bar with one button per entry of the bound "Geraete" list; TSeite only

@@ -104,7 +104,7 @@ public partial class HauptFenster : Window
             Margin = new Thickness(0, 0, 8, 4)
         };
         modell.Bind(ItemsControl.ItemsSourceProperty, new Binding("SimModelle"));
-        modell.Bind(ComboBox.SelectedItemProperty, new Binding("SimModell") { Converter = new OhneLeereWahl() });
+        modell.Bind(ComboBox.SelectedItemProperty, new Binding("SimModell") { Converter = OhneLeereWahl.Immer });
         modell.Bind(Visual.IsVisibleProperty, new Binding("ZeigtModellwahl"));
         kopf.Children.Add(modell);
 
@@ -276,18 +276,6 @@ public partial class HauptFenster : Window
         return zeile;
     }
 
-    /// <summary>
-    /// The model list holds only the known models. A free grid is none of them, so the list finds
-    /// no item and writes null back; that null must not replace the grid on the page.
-    /// </summary>
-    private sealed class OhneLeereWahl : IValueConverter
-    {
-        public object? Convert(object? wert, Type ziel, object? parameter, CultureInfo kultur) => wert;
-
-        public object? ConvertBack(object? wert, Type ziel, object? parameter, CultureInfo kultur) =>
-            wert ?? BindingOperations.DoNothing;
-    }
-
 #if false // Steht auch in HauptFenster.12.axaml.cs.
     /// <summary>
     /// FindResource returns null for an unknown key. The "as IBrush" casts then leave Fill or
@@ -317,4 +305,18 @@ public partial class HauptFenster : Window
             ziel.SetValue(eigenschaft, wert);
     }
 #endif
+}
+
+/// <summary>
+/// The model list holds only the known models. A free grid is none of them, so the list finds
+/// no item and writes null back; that null must not replace the grid on the page.
+/// </summary>
+internal sealed class OhneLeereWahl : IValueConverter
+{
+    public static OhneLeereWahl Immer { get; } = new();
+
+    public object? Convert(object? wert, Type ziel, object? parameter, CultureInfo kultur) => wert;
+
+    public object? ConvertBack(object? wert, Type ziel, object? parameter, CultureInfo kultur) =>
+        wert ?? BindingOperations.DoNothing;
 }

@@ -45,15 +45,12 @@ public partial class HauptFenster
 
         // Mischer: Eingänge und Ausgänge, Macros, Tally, Multiview
         Resources["ZeileMitStatus"] = Vorlage(_ => ZeileMitStatusBauen());
-        Resources["ZeileOhneStatus"] = Vorlage(_ => ZeileOhneStatusBauen());
         Resources["AuxZeile"] = Vorlage(XamlClosure_2.Build_29);
-        Resources["QuellenEintrag"] = Vorlage(XamlClosure_2.Build_30);
         Resources["ProgrammZeile"] = ProgrammZeilenVorlage;
         Resources["ReiterLeiste"] = ReiterLeistenVorlage;
         Resources["Reiter"] = ReiterVorlage;
         Resources["KachelRaster"] = KachelVorlage;
         Resources["MischerZeile"] = MischerZeileVorlage();
-        Resources["WaagrechtesPanel"] = WaagrechtesPanel();
         Resources["UmbruchPanel"] = UmbruchPanel();
         Resources["NamenEintrag"] = NamenVorlage();
         Resources["TitelAnzahl"] = TitelAnzahlVorlage();
@@ -65,10 +62,6 @@ public partial class HauptFenster
         Resources["WaagerechteQuellen"] = new FuncTemplate<Panel?>(ErzeugeWaagerechtesPanel);
 
         // Streaming und Aufnahme, Übersicht, Schreibtisch
-        Resources["Build_54"] = Vorlage(XamlClosure_2.Build_54);
-        Resources["Build_55"] = Vorlage(XamlClosure_2.Build_55);
-        Resources["Build_56"] = Vorlage(XamlClosure_2.Build_56);
-        Resources["Build_57"] = Vorlage(XamlClosure_2.Build_57);
         Resources["PlattenLeiste"] = Leiste(XamlClosure_2.Build_58);
         Resources["PlattenChip"] = Vorlage(XamlClosure_2.Build_59);
         Resources["InhaltsZeile"] = Vorlage(XamlClosure_2.Build_60);
