@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using ATEMcontrol.App;
 using ATEMcontrol.App.ViewModels;
 using ATEMcontrol.App.Views;
@@ -5,6 +6,8 @@ using ATEMcontrol.Kern.Einstellungen;
 using ATEMcontrol.Kern.Simulator;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(ATEMcontrol.Tests.App.Fensterprobe))]
 // Die Sprache ist für das ganze Programm eine: Tests, die sie umstellen, laufen nicht neben anderen.
@@ -32,5 +35,18 @@ public static class Fensterprobe
         var fenster = new HauptFenster { DataContext = modell };
         fenster.Show();
         return fenster;
+    }
+
+    /// <summary>
+    /// Ein Gerät mehr, mit <paramref name="anlegen"/> angelegt (Simulator oder Testbetrieb) und
+    /// verbunden; seine Meldungen sind über die Oberfläche gelaufen.
+    /// </summary>
+    public static async Task<T> AngelegtUndVerbunden<T>(ICommand anlegen, IList<T> geraete, Func<T, IAsyncRelayCommand> verbinden)
+    {
+        anlegen.Execute(null);
+        var geraet = geraete[^1];
+        await verbinden(geraet).ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        return geraet;
     }
 }

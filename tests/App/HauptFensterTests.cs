@@ -27,12 +27,9 @@ public class HauptFensterTests
         Logger.Sink = fehler;
         var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
         var fenster = Fensterprobe.Fenster(modell);
-        modell.Atems.SimulatorAnlegenCommand.Execute(null);
-        modell.Videohubs.SimulatorAnlegenCommand.Execute(null);
-        modell.SmartControls.SimulatorAnlegenCommand.Execute(null);
-        await modell.Atems.Geraete[0].VerbindenCommand.ExecuteAsync(null);
-        await modell.Videohubs.Geraete[0].VerbindenCommand.ExecuteAsync(null);
-        await modell.SmartControls.Geraete[0].VerbindenCommand.ExecuteAsync(null);
+        await Fensterprobe.AngelegtUndVerbunden(modell.Atems.SimulatorAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
+        await Fensterprobe.AngelegtUndVerbunden(modell.Videohubs.SimulatorAnlegenCommand, modell.Videohubs.Geraete, h => h.VerbindenCommand);
+        await Fensterprobe.AngelegtUndVerbunden(modell.SmartControls.SimulatorAnlegenCommand, modell.SmartControls.Geraete, p => p.VerbindenCommand);
 
         foreach (var seite in Enum.GetValues<Seite>())
         {

@@ -16,14 +16,8 @@ public class HyperDeckSeiteTests
     private static HyperDeckSeiteModell Seite() => Fensterprobe.Modell(Fensterprobe.NeuerOrdner()).HyperDeck;
 
     /// <summary>Ein Simulator mehr, verbunden; seine Meldungen laufen über die Oberfläche.</summary>
-    private static async Task<HyperDeckGeraetModell> Verbunden(HyperDeckSeiteModell seite)
-    {
-        seite.SimulatorAnlegenCommand.Execute(null);
-        var deck = seite.Geraete[^1];
-        await deck.VerbindenCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
-        return deck;
-    }
+    private static Task<HyperDeckGeraetModell> Verbunden(HyperDeckSeiteModell seite) =>
+        Fensterprobe.AngelegtUndVerbunden(seite.SimulatorAnlegenCommand, seite.Geraete, d => d.VerbindenCommand);
 
     private static async Task Fuehre(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand befehl)
     {
@@ -67,7 +61,7 @@ public class HyperDeckSeiteTests
     }
 
     [AvaloniaFact]
-    public async Task Nimmt_unter_Anlass_und_Kuerzel_auf_haelt_an_und_spielt_ab()
+    public async Task Nimmt_unter_Anlass_und_Kuerzel_auf_haelt_an_stellt_bereit_und_spielt_ab()
     {
         var seite = Seite();
         var deck = await Verbunden(seite);
@@ -79,33 +73,15 @@ public class HyperDeckSeiteTests
         Assert.Equal($"{HyperDeckDateiname.Zusammen("Gala", "AB")}_0001.mov", deck.Clips[0].Name);
         await Fuehre(deck.AnhaltenCommand);
         Assert.Equal(HyperDeckGeraetModell.LaufwerkWort("stopped"), deck.LaufwerkZustand);
+        deck.Clips[0].StelleBereitCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(deck.Clips[0].IstAktuell);
         await Fuehre(deck.AbspielenCommand);
         Assert.Equal(HyperDeckGeraetModell.LaufwerkWort("play"), deck.LaufwerkZustand);
         await Fuehre(deck.FreigebenCommand);
         await Fuehre(deck.BlinkenCommand);
         Assert.True(deck.FernsteuerungFrei);
         Assert.Null(deck.Fehler);
-    }
-
-    [AvaloniaFact]
-    public async Task Stellt_einen_Clip_bereit_und_spielt_einen_ab()
-    {
-        var seite = Seite();
-        var deck = await Verbunden(seite);
-        seite.Anlass = "Probe";
-        await Fuehre(deck.AufnehmenCommand);
-        await Fuehre(deck.AufnehmenCommand);
-        await Fuehre(deck.AnhaltenCommand);
-
-        deck.Clips[0].StelleBereitCommand.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(deck.Clips[0].IstAktuell);
-        Assert.Equal(HyperDeckGeraetModell.LaufwerkWort("stopped"), deck.LaufwerkZustand);
-
-        deck.Clips[1].SpieleCommand.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(deck.Clips[1].IstAktuell);
-        Assert.Equal(HyperDeckGeraetModell.LaufwerkWort("play"), deck.LaufwerkZustand);
     }
 
     [AvaloniaFact]

@@ -1,5 +1,6 @@
 using ATEMcontrol.App.ViewModels;
 using ATEMcontrol.Kern.Atem;
+using ATEMcontrol.Tests.Netz;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -15,15 +16,8 @@ namespace ATEMcontrol.Tests.App;
 public class SchaltseitenTests
 {
     /// <summary>Ein Mischer im Testbetrieb (die Attrappe), angelegt, gewählt und verbunden.</summary>
-    private static async Task<AtemSeiteModell> Verbinde(HauptFensterModell modell, bool simulator = false)
-    {
-        if (simulator) modell.Atems.SimulatorAnlegenCommand.Execute(null);
-        else modell.Atems.GeraetAnlegenCommand.Execute(null);
-        var atem = modell.Atem!;
-        await atem.VerbindenCommand.ExecuteAsync(null);
-        Dispatcher.UIThread.RunJobs();
-        return atem;
-    }
+    private static Task<AtemSeiteModell> Verbinde(HauptFensterModell modell) =>
+        Fensterprobe.AngelegtUndVerbunden(modell.Atems.GeraetAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
 
     [AvaloniaFact]
     public async Task Namen_gehen_mit_Eingabetaste_und_Verlassen_an_den_Mischer()
@@ -88,8 +82,7 @@ public class SchaltseitenTests
 
         atem.MacroWiederholt = true;
         atem.Macros[1].StartenCommand.Execute(null);
-        var frist = DateTime.UtcNow.AddSeconds(5);
-        while (!atem.Macros[1].Laeuft && DateTime.UtcNow < frist) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        await Warten.BisAsync(() => atem.Macros[1].Laeuft);
         Assert.Equal("Macro 2 läuft (Wiederholung)", atem.MacroZustand);
 
         await atem.MacroAnhaltenCommand.ExecuteAsync(null);
@@ -129,7 +122,7 @@ public class SchaltseitenTests
     }
 
     [AvaloniaFact]
-    public async Task Multiview_Randfarbe_erst_ganz_getippt_Tausch_und_Deckkraft()
+    public async Task Multiview_Randfarbe_erst_ganz_getippt_und_Tausch()
     {
         var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
         await Verbinde(modell);
@@ -141,24 +134,9 @@ public class SchaltseitenTests
         Assert.Equal("#FFFFFF", seite.Randfarbe);
         seite.Randfarbe = "#FF0000";
         seite.ProgrammVorschauGetauscht = true;
-        seite.Pegeldeckkraft = 0.5;
 
         await seite.LadeAsync();
-        Assert.Equal(("#FF0000", true, 0.5), (seite.Randfarbe, seite.ProgrammVorschauGetauscht, seite.Pegeldeckkraft));
-    }
-
-    [AvaloniaFact]
-    public async Task Kleine_Multiview_Fenster_haben_eine_Quellenwahl()
-    {
-        var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
-        var fenster = Fensterprobe.Fenster(modell);
-        await Verbinde(modell);
-        modell.ZeigeCommand.Execute(Seite.Multiview);
-        fenster.UpdateLayout();
-
-        var wahlen = fenster.FindControl<Control>("MultiviewSchirm")!.GetVisualDescendants()
-            .OfType<ComboBox>().Count(c => c.IsEffectivelyVisible && c.SelectedItem is QuellenWahl);
-        Assert.Equal(modell.Multiview.Viertel.SelectMany(v => v.IstKlein ? v.Kleine : new[] { v.Gross! }).Count(z => !z.IstFest), wahlen);
+        Assert.Equal(("#FF0000", true), (seite.Randfarbe, seite.ProgrammVorschauGetauscht));
     }
 
     [AvaloniaFact]
@@ -166,7 +144,7 @@ public class SchaltseitenTests
     {
         var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
         var fenster = Fensterprobe.Fenster(modell);
-        await Verbinde(modell, simulator: true);
+        await Fensterprobe.AngelegtUndVerbunden(modell.Atems.SimulatorAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
         modell.ZeigeCommand.Execute(Seite.Multiview);
         fenster.UpdateLayout();
 

@@ -26,8 +26,7 @@ public class SichernSeiteTests
         var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
         var dialog = new Probedialog();
         modell.Sichern.Dateidialog = dialog;
-        modell.Atems.SimulatorAnlegenCommand.Execute(null);
-        await modell.Atem!.VerbindenCommand.ExecuteAsync(null);
+        await Fensterprobe.AngelegtUndVerbunden(modell.Atems.SimulatorAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
         var tafel = modell.Sichern.Atem;
 
         await tafel.SichernCommand.ExecuteAsync(null);

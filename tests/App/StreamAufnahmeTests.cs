@@ -2,6 +2,7 @@ using ATEMcontrol.App.ViewModels;
 using ATEMcontrol.Kern.Atem;
 using ATEMcontrol.Kern.Simulator;
 using ATEMcontrol.Kern.Sprache;
+using ATEMcontrol.Tests.Netz;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 
@@ -13,10 +14,8 @@ public class StreamAufnahmeTests
     private static async Task<(HauptFensterModell Haupt, AtemSeiteModell Atem)> MitSimulatorAsync(string modell)
     {
         var haupt = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
-        haupt.Atems.SimulatorAnlegenCommand.Execute(null);
-        var atem = haupt.Atems.Geraete[0];
+        var atem = await Fensterprobe.AngelegtUndVerbunden(haupt.Atems.SimulatorAnlegenCommand, haupt.Atems.Geraete, a => a.VerbindenCommand);
         atem.SimModell = AtemModelle.Nach(modell);
-        await atem.VerbindenCommand.ExecuteAsync(null);
         haupt.ZeigeCommand.Execute(Seite.StreamingUndAufnahme);
         await haupt.StreamAufnahme.LadeAsync();
         Dispatcher.UIThread.RunJobs();
@@ -58,13 +57,7 @@ public class StreamAufnahmeTests
         Assert.True(stream.ZeigtStoppen);
 
         // Der Mischer meldet die Dauer nur auf Nachfrage; die Seite fragt jede Sekunde.
-        var frist = DateTime.UtcNow.AddSeconds(5);
-        while (stream.Status.DurationSeconds < 1)
-        {
-            Assert.True(DateTime.UtcNow < frist, "Die Dauer lief nicht.");
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await Warten.BisAsync(() => stream.Status.DurationSeconds >= 1);
         Assert.StartsWith("00:0", stream.Detail);
 
         await stream.StoppenCommand.ExecuteAsync(null);
@@ -124,16 +117,5 @@ public class StreamAufnahmeTests
         Assert.False(string.IsNullOrEmpty(haupt.StreamAufnahme.Fehler));
         haupt.StreamAufnahme.FehlerSchliessenCommand.Execute(null);
         Assert.Null(haupt.StreamAufnahme.Fehler);
-    }
-
-    [AvaloniaFact]
-    public void BridgeOhneStarterSagtWarum()
-    {
-        var bridge = Fensterprobe.Modell(Fensterprobe.NeuerOrdner()).StreamingBridge;
-
-        bridge.OeffneCommand.Execute(null);
-
-        Assert.Equal(Localization.L("ATEM Setup lässt sich nur unter Windows öffnen."), bridge.Meldung);
-        Assert.True(bridge.MeldungIstFehler);
     }
 }

@@ -21,8 +21,7 @@ public class SuperSourceSeiteTests
     {
         var ordner = Fensterprobe.NeuerOrdner();
         var modell = Fensterprobe.Modell(ordner);
-        modell.Atems.SimulatorAnlegenCommand.Execute(null);
-        await modell.Atem!.VerbindenCommand.ExecuteAsync(null);
+        await Fensterprobe.AngelegtUndVerbunden(modell.Atems.SimulatorAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
         modell.ZeigeCommand.Execute(Seite.SuperSource);
         Dispatcher.UIThread.RunJobs();
         return (modell, ordner);

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using ATEMcontrol.App.Pdf;
 using ATEMcontrol.App.ViewModels;
 using ATEMcontrol.Kern.Geraeteuebersicht;
+using ATEMcontrol.Tests.Netz;
 using Avalonia.Headless.XUnit;
 using PdfSharpCore.Pdf.IO;
 
@@ -27,10 +28,9 @@ public class UebersichtTests
         public void ZeigeImOrdner(string pfad) { }
     }
 
-    /// <summary>Der Text des PDFs über pdftotext (poppler); null, wo es das Werkzeug nicht gibt.</summary>
-    private static string? Text(byte[] pdf, string schalter = "")
+    /// <summary>Der Text des PDFs über pdftotext (poppler).</summary>
+    private static string Text(byte[] pdf, string schalter = "")
     {
-        if (!File.Exists("/usr/bin/pdftotext")) return null;
         var datei = Path.Combine(Fensterprobe.NeuerOrdner(), "uebersicht.pdf");
         File.WriteAllBytes(datei, pdf);
         using var lauf = Process.Start(new ProcessStartInfo("pdftotext", $"{schalter} \"{datei}\" -")
@@ -47,7 +47,7 @@ public class UebersichtTests
         modell.Videohubs.SimulatorAnlegenCommand.Execute(null);
         modell.Videohub!.EigenerName = "Студия Ωμέγα";
         await modell.Videohub.VerbindenCommand.ExecuteAsync(null);
-        await SchreibtischTests.BisAsync(() => modell.Videohub.Ausgaenge.Count > 0);
+        await Warten.BisAsync(() => modell.Videohub.Ausgaenge.Count > 0);
         return modell;
     }
 
@@ -66,7 +66,7 @@ public class UebersichtTests
         using var dokument = PdfReader.Open(new MemoryStream(dialog.Inhalt!), PdfDocumentOpenMode.Import);
         // Beschriftung und Routing von 40 Ein- und Ausgängen: mehr als eine Seite.
         Assert.True(dokument.PageCount > 1);
-        if (Text(dialog.Inhalt!) is { } text) Assert.Contains("Студия Ωμέγα", text);
+        Assert.Contains("Студия Ωμέγα", Text(dialog.Inhalt!));
     }
 
     [AvaloniaFact]
@@ -75,8 +75,7 @@ public class UebersichtTests
         var modell = await MitHubAsync();
         var pdf = new UebersichtPdfZeichner().Zeichne(UebersichtBauer.Bauen(modell.UebersichtEingabeBauen()));
 
-        // Nur mit pdftotext lassen sich die Lagen der Wörter lesen.
-        if (Text(pdf, "-bbox -f 1 -l 1") is not { } lagen) return;
+        var lagen = Text(pdf, "-bbox -f 1 -l 1");
         // Das letzte Wort der Kopfzeile ist die Uhrzeit hinter „Stand:“.
         var kopf = Regex.Matches(lagen, "<word xMin=\"[^\"]+\" yMin=\"([^\"]+)\" xMax=\"([^\"]+)\"")
             .Where(w => double.Parse(w.Groups[1].Value, CultureInfo.InvariantCulture) < 64)

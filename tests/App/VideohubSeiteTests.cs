@@ -13,13 +13,8 @@ namespace ATEMcontrol.Tests.App;
 /// <summary>Die Videohub-Seite am Simulator, so wie das Hauptfenster sie verbindet.</summary>
 public class VideohubSeiteTests
 {
-    private static async Task<VideohubSeiteModell> VerbundenerSimulator(HauptFensterModell modell)
-    {
-        modell.Videohubs.SimulatorAnlegenCommand.Execute(null);
-        var hub = modell.Videohub!;
-        await hub.VerbindenCommand.ExecuteAsync(null);
-        return hub;
-    }
+    private static Task<VideohubSeiteModell> VerbundenerSimulator(HauptFensterModell modell) =>
+        Fensterprobe.AngelegtUndVerbunden(modell.Videohubs.SimulatorAnlegenCommand, modell.Videohubs.Geraete, h => h.VerbindenCommand);
 
     [AvaloniaFact]
     public async Task Routing_und_Sperre_gehen_an_den_Simulator()

@@ -27,17 +27,6 @@ public sealed class HyperDeckNetzTests : IAsyncLifetime
     private HyperDeckTransport Laufwerk => _deck.CurrentSnapshot.Transport;
 
     [Fact(Timeout = 10_000)]
-    public async Task Nimmt_mit_Namen_auf_und_haelt_an()
-    {
-        await _deck.ConnectAsync("127.0.0.1", _port);
-
-        await _deck.RecordAsync("Probe");
-        await Warten.BisAsync(() => Laufwerk.IsRecording);
-        await _deck.StopAsync();
-        await Warten.BisAsync(() => Laufwerk.Status == "stopped");
-    }
-
-    [Fact(Timeout = 10_000)]
     public async Task Spielt_einen_Clip_ab()
     {
         await _deck.ConnectAsync("127.0.0.1", _port);

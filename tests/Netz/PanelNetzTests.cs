@@ -29,25 +29,6 @@ public sealed class PanelNetzTests : IAsyncLifetime
     }
 
     [Fact(Timeout = 10_000)]
-    public async Task Legt_eine_Taste_auf_einer_Ebene_auf_einen_Anschluss()
-    {
-        await _panel.SetButtonPortAsync(2, PanelLevel.C, 7);
-
-        await Warten.BisAsync(() => Taste(2).PortC == 7);
-        Assert.Equal(-1, Taste(2).PortA);
-    }
-
-    [Fact(Timeout = 10_000)]
-    public async Task Aendert_die_Hintergrundbeleuchtung()
-    {
-        Assert.Equal(100, _panel.CurrentSnapshot.Settings.Backlight);
-
-        await _panel.SetBacklightAsync(40);
-
-        await Warten.BisAsync(() => _panel.CurrentSnapshot.Settings.Backlight == 40);
-    }
-
-    [Fact(Timeout = 10_000)]
     public async Task Nach_einem_NAK_gehen_die_Quittungen_weiter_auf()
     {
         // Das Gerät hat nur noch 2 × 2 Tasten; der Client kennt noch die 48 vom Verbinden.

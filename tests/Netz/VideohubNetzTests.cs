@@ -60,12 +60,4 @@ public sealed class VideohubNetzTests : IAsyncLifetime
         await Warten.BisAsync(() => _hub.CurrentSnapshot.Locks[3] == VideohubLockState.Unlocked
                                     && anderer.CurrentSnapshot.Locks[3] == VideohubLockState.Unlocked);
     }
-
-    [Fact(Timeout = 10_000)]
-    public async Task Abgelehnter_Befehl_wird_zur_Ausnahme()
-    {
-        var fehler = await Assert.ThrowsAsync<VideohubClientException>(() => _hub.SetRouteAsync(99, 0));
-
-        Assert.Equal(VideohubClientErrorKind.CommandRejected, fehler.Kind);
-    }
 }

@@ -640,7 +640,7 @@ public sealed partial class StreamAufnahmeSeiteModell : ObservableObject
 /// </summary>
 public sealed partial class StreamingBridgeSeiteModell : ObservableObject
 {
-    /// <summary>Wer ATEM Setup startet; fehlt er (außer unter Windows), sagt die Schaltfläche das.</summary>
+    /// <summary>Wer ATEM Setup startet; fehlt er, tut die Schaltfläche nichts.</summary>
     public IAtemSetupStarter? Starter { get; set; }
 
     /// <summary>Die Meldung zum letzten Öffnen.</summary>
@@ -662,7 +662,6 @@ public sealed partial class StreamingBridgeSeiteModell : ObservableObject
     {
         if (Starter is not { } starter)
         {
-            (Meldung, MeldungIstFehler) = (Localization.L("ATEM Setup lässt sich nur unter Windows öffnen."), true);
             return;
         }
 

@@ -272,7 +272,6 @@ public partial class MultiviewSeiteModell : ObservableObject
             ViertelUntenRechtsKlein = stand.Aufteilung.IstKlein(false, false);
             ProgrammVorschauGetauscht = stand.ProgrammVorschauGetauscht;
             Randfarbe = AlsHex(stand.Randfarbe);
-            Pegeldeckkraft = stand.Pegeldeckkraft;
         }
         finally { _laedt = false; }
         // Exactly 16 windows are treated as four quarters, each filled with the window numbers of
@@ -495,20 +494,6 @@ public partial class MultiviewSeiteModell : ObservableObject
                 Stand?.Randfarbe.Alpha ?? 1.0)));
     }
 
-    /// <summary>Die Deckkraft der Pegelanzeigen des gewählten Multiviews, 0 bis 1.</summary>
-    [ObservableProperty]
-    private double _pegeldeckkraft = 1.0;
-
-    /// <summary>Ob der gewählte Mischer die Deckkraft der Pegel ändern lässt.</summary>
-    public bool KannPegelDeckkraft => Stand?.KannPegelDeckkraft == true;
-
-    /// <summary>Schreibt die Deckkraft der Pegel an den Mischer, sobald sie sich ändert.</summary>
-    partial void OnPegeldeckkraftChanged(double value)
-    {
-        if (_laedt) return;
-        _ = SchickeAsync(() => Mischer.SetMultiviewAudioMeterOpacityAsync(Gewaehlt, value));
-    }
-
     /// <summary>Die in der Leiste gewählte benannte Aufteilung.</summary>
     [ObservableProperty]
     private AufteilungWahl? _gewaehlteAufteilung;
@@ -571,7 +556,6 @@ public partial class MultiviewSeiteModell : ObservableObject
         OnPropertyChanged(nameof(KannEinblendungen));
         OnPropertyChanged(nameof(KannMarkierungen));
         OnPropertyChanged(nameof(KannTauschen));
-        OnPropertyChanged(nameof(KannPegelDeckkraft));
         OnPropertyChanged(nameof(NamenKnopf));
         OnPropertyChanged(nameof(PegelKnopf));
         OnPropertyChanged(nameof(MarkierungenKnopf));
