@@ -52,7 +52,10 @@ public sealed class VideohubGeraet : Blockgeraet
         {
             "INPUT LABELS" => Gelingt(Hub.SetInputLabelAsync(index, wert)),
             "OUTPUT LABELS" => Gelingt(Hub.SetOutputLabelAsync(index, wert)),
-            "VIDEO OUTPUT ROUTING" => int.TryParse(wert, out var eingang) && Gelingt(Hub.SetRouteAsync(index, eingang)),
+            // Auf einen Ausgang, den eine andere Verbindung gesperrt hat, schaltet der Hub nicht.
+            "VIDEO OUTPUT ROUTING" => int.TryParse(wert, out var eingang)
+                && (Hub.Stand.Locks.GetValueOrDefault(index) == VideohubLockState.Unlocked || _sperrer.GetValueOrDefault(index) == von)
+                && Gelingt(Hub.SetRouteAsync(index, eingang)),
             "VIDEO OUTPUT LOCKS" => Sperren(von, index, wert.FromStatusLetter()),
             _ => false,
         };

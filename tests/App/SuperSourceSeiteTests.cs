@@ -149,6 +149,19 @@ public class SuperSourceSeiteTests
     }
 
     [AvaloniaFact]
+    public async Task AufgezeichnetesMacroStehtAufDerMacrosSeite()
+    {
+        var modell = await MitTestbetrieb();
+        var seite = modell.SuperSource;
+        seite.GewaehlteKachel = seite.AktuellesKapitel!.Kacheln[0];
+        seite.MacroPlatz = 5;
+
+        await seite.AlsMacroAufzeichnenCommand.ExecuteAsync(null);
+
+        Assert.Equal(seite.GewaehlteKachel.Layout.Id, modell.Atem!.Macros.Single(m => m.Nummer == 4).Name);
+    }
+
+    [AvaloniaFact]
     public async Task MaskeLandetImMediaPoolUndVorDenFenstern()
     {
         var modell = await MitTestbetrieb();

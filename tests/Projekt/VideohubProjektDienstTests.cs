@@ -52,6 +52,19 @@ public sealed class VideohubProjektDienstTests
     }
 
     [Fact]
+    public async Task Zurueckspielen_laesst_die_Sperre_eines_anderen_Clients()
+    {
+        var hub = await Verbunden();
+        await hub.SetLockAsync(4, VideohubLockState.LockedByOther);
+        var projekt = new VideohubProjekt { Sperren = new Dictionary<string, VideohubLockState> { ["4"] = VideohubLockState.Unlocked } };
+
+        var bericht = await VideohubProjektDienst.ZurueckspielenAsync(hub, projekt, projekt.VerfuegbareBereiche);
+
+        Assert.Contains(bericht.Uebersprungen, z => z.StartsWith("Ausgang 5"));
+        Assert.Equal(VideohubLockState.LockedByOther, hub.Stand.Locks[4]);
+    }
+
+    [Fact]
     public async Task Grundzustand_setzt_Namen_und_Routing_zurueck()
     {
         var hub = await Verbunden();

@@ -151,6 +151,8 @@ public static class VideohubProjektDienst
             }
             // A lock missing from the snapshot counts as unlocked.
             var jetzt = stand.Locks.TryGetValue(ausgang, out var zustand) ? zustand : VideohubLockState.Unlocked;
+            // Die Sperre eines anderen Clients bleibt, wie sie ist.
+            if (jetzt == VideohubLockState.LockedByOther) { bericht.NenneUebersprungen(was + ": " + L("Gesperrt (anderer Client)")); continue; }
             if (jetzt != soll && await VersucheAsync(bericht, was, () => client.SetLockAsync(ausgang, soll)))
             {
                 bericht.Geaendert.Add(was + ": " + (soll == VideohubLockState.OwnedByUs ? L("gesperrt") : L("entsperrt")));

@@ -279,7 +279,15 @@ public partial class HyperDeckGeraetModell : ObservableObject
 
     // MARK: Das Transportpult
 
-    [RelayCommand] private Task AnhaltenAsync() => Fuehre(() => _verbindung.StopAsync());
+    [RelayCommand]
+    private Task AnhaltenAsync() => Fuehre(async () =>
+    {
+        var warAufnahme = NimmtAuf;
+        await _verbindung.StopAsync();
+        // Nach einer Aufnahme liegt ein Clip mehr auf der Karte – wie nach dem Formatieren
+        // meldet das Gerät das nicht von allein.
+        if (warAufnahme) await _verbindung.RefreshAsync();
+    });
     [RelayCommand] private Task AbspielenAsync() => Fuehre(() => _verbindung.PlayAsync());
     [RelayCommand] private Task FreigebenAsync() => Fuehre(() => _verbindung.SetRemoteEnabledAsync(true));
     [RelayCommand] private Task BlinkenAsync() => Fuehre(() => _verbindung.IdentifyAsync(true));

@@ -953,6 +953,8 @@ namespace ATEMcontrol.App.ViewModels
                 // MacroPlatz is shown one-based while the switcher counts from 0; MacroPlatz 1
                 // records to slot 0, and 0 would wrap to uint.MaxValue.
                 await Mischer.RecordSuperSourceMacroAsync(MacroPlatz - 1, kachel.Layout.Id, "aus ATEMcontrol", _stelle, schritte);
+                // Den Mischer neu lesen, damit die Macros-Seite das neue Macro zeigt.
+                await _atem.LadeNeuAsync();
                 Zustand = Localization.L("Als Macro %@ aufgezeichnet", $"{MacroPlatz}");
                 Fehler = null;
             }
