@@ -103,10 +103,7 @@ public class StreamAufnahmeTests
         Assert.True(haupt.StreamAufnahme.ZeigtNichtVerbunden);
 
         // Off Windows a new switcher runs in the program's test mode.
-        haupt.Atems.GeraetAnlegenCommand.Execute(null);
-        var atem = haupt.Atems.Geraete[0];
-        atem.Adresse = "192.168.10.240";
-        await atem.VerbindenCommand.ExecuteAsync(null);
+        await Fensterprobe.AngelegtUndVerbunden(haupt.Atems.GeraetAnlegenCommand, haupt.Atems.Geraete, a => a.VerbindenCommand);
         haupt.ZeigeCommand.Execute(Seite.StreamingUndAufnahme);
         await haupt.StreamAufnahme.LadeAsync();
         Assert.False(haupt.StreamAufnahme.ZeigtNichtVerbunden);

@@ -31,9 +31,7 @@ public class SuperSourceSeiteTests
     private static async Task<HauptFensterModell> MitTestbetrieb()
     {
         var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
-        modell.Atems.GeraetAnlegenCommand.Execute(null);
-        modell.Atem!.Adresse = "192.168.10.240";
-        await modell.Atem.VerbindenCommand.ExecuteAsync(null);
+        await Fensterprobe.AngelegtUndVerbunden(modell.Atems.GeraetAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
         modell.ZeigeCommand.Execute(Seite.SuperSource);
         Dispatcher.UIThread.RunJobs();
         return modell;
@@ -143,22 +141,10 @@ public class SuperSourceSeiteTests
 
         Assert.Null(seite.Fehler);
         Assert.Equal(Localization.L("Als Macro %@ aufgezeichnet", "3"), seite.Zustand);
+        Assert.Equal(seite.GewaehlteKachel.Layout.Id, modell.Atem!.Macros.Single(m => m.Nummer == 2).Name);
         await seite.LadeAsync();
         // Der Mischer steht nach dem Aufzeichnen auf dem letzten Schritt: die Seiten sind getauscht.
         Assert.Equal((8.0, -8.0), (seite.Fenster[0].X, seite.Fenster[1].X));
-    }
-
-    [AvaloniaFact]
-    public async Task AufgezeichnetesMacroStehtAufDerMacrosSeite()
-    {
-        var modell = await MitTestbetrieb();
-        var seite = modell.SuperSource;
-        seite.GewaehlteKachel = seite.AktuellesKapitel!.Kacheln[0];
-        seite.MacroPlatz = 5;
-
-        await seite.AlsMacroAufzeichnenCommand.ExecuteAsync(null);
-
-        Assert.Equal(seite.GewaehlteKachel.Layout.Id, modell.Atem!.Macros.Single(m => m.Nummer == 4).Name);
     }
 
     [AvaloniaFact]
@@ -181,10 +167,7 @@ public class SuperSourceSeiteTests
     {
         var (modell, _) = await MitSimulator();
         Assert.True(modell.SuperSource.ZeigtSuperSourceWahl);
-        modell.Atems.GeraetAnlegenCommand.Execute(null);
-        var test = modell.Atems.Geraete[1];
-        test.Adresse = "192.168.10.240";
-        await test.VerbindenCommand.ExecuteAsync(null);
+        var test = await Fensterprobe.AngelegtUndVerbunden(modell.Atems.GeraetAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
 
         modell.Atems.Waehle(test);
         Dispatcher.UIThread.RunJobs();

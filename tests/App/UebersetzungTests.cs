@@ -7,16 +7,16 @@ namespace ATEMcontrol.Tests.App;
 /// <summary>Jeder deutsche Text, den das Programm übersetzen lässt, steht auf Englisch und Französisch da.</summary>
 public class UebersetzungTests
 {
-    private const string Lit = @"""(?:[^""\\\n]|\\.)*""";
-    private const string Lits = Lit + @"(?:\s*\+\s*" + Lit + ")*";
+    private const string Zeichenkette = @"""(?:[^""\\\n]|\\.)*""";
+    private const string Zeichenketten = Zeichenkette + @"(?:\s*\+\s*" + Zeichenkette + ")*";
 
     // L("…"), L(x ? "…" : "…"), "…".L(), Shared.Text, SatzExtension und die Helfer der Ansichten.
-    private static readonly string[] CsMuster =
+    private static readonly string[] QuelltextMuster =
     [
-        @"(?:Localization\s*\.\s*L|Shared\s*\.\s*Text|new\s+SatzExtension|(?<![\w.])(?:L|Satz|Nachstellknopf))\(\s*(?:[\w.!]+\s*\?\s*(" + Lits + @")\s*:\s*)?(" + Lits + ")",
-        @"(?<![\w.])(?:SetzeSatz|FuegeSchnittZeileHinzu)\([^,()]+,[^,()]+,\s*(" + Lits + ")",
-        @"(?<![\w.])Angabe\([^,()]+,\s*(" + Lits + ")",
-        "(" + Lit + @")\s*\.\s*L\(",
+        @"(?:Localization\s*\.\s*L|Shared\s*\.\s*Text|new\s+SatzExtension|(?<![\w.])(?:L|Satz|Nachstellknopf))\(\s*(?:[\w.!]+\s*\?\s*(" + Zeichenketten + @")\s*:\s*)?(" + Zeichenketten + ")",
+        @"(?<![\w.])(?:SetzeSatz|FuegeSchnittZeileHinzu)\([^,()]+,[^,()]+,\s*(" + Zeichenketten + ")",
+        @"(?<![\w.])Angabe\([^,()]+,\s*(" + Zeichenketten + ")",
+        "(" + Zeichenkette + @")\s*\.\s*L\(",
     ];
 
     [Fact]
@@ -25,15 +25,15 @@ public class UebersetzungTests
         var wurzel = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(wurzel.FullName, "ATEMcontrol.sln"))) wurzel = wurzel.Parent!;
         string Lies(string pfad) => File.ReadAllText(Path.Combine(wurzel.FullName, pfad));
-        static string Wert(string lits) =>
-            string.Concat(Regex.Matches(lits, Lit).Select(m => Regex.Unescape(m.Value[1..^1])));
+        static string Wert(string zeichenketten) =>
+            string.Concat(Regex.Matches(zeichenketten, Zeichenkette).Select(m => Regex.Unescape(m.Value[1..^1])));
 
         var saetze = new HashSet<string>();
         foreach (var datei in new[] { "001_ATEMcontrolKern/src", "002_ATEMcontrolApp/src" }
                      .SelectMany(d => Directory.EnumerateFiles(Path.Combine(wurzel.FullName, d), "*.cs", SearchOption.AllDirectories)))
         {
             var text = Regex.Replace(File.ReadAllText(datei), @"(?m)^\s*//.*$", "");
-            foreach (var muster in CsMuster)
+            foreach (var muster in QuelltextMuster)
                 saetze.UnionWith(Regex.Matches(text, muster).SelectMany(m => m.Groups.Values.Skip(1))
                     .Where(g => g.Success).Select(g => Wert(g.Value)));
         }
@@ -41,7 +41,7 @@ public class UebersetzungTests
             saetze.UnionWith(Regex.Matches(File.ReadAllText(datei), @"\{(?:\w+:)?Satz\s+(?:'([^']*)'|([^'{}]+?))\s*\}")
                 .Select(m => System.Net.WebUtility.HtmlDecode(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)));
         // Zur Laufzeit durch L: die Zustände der Verbindung und die Kapitel der SuperSource-Vorlagen.
-        saetze.UnionWith(Regex.Matches(Lies("001_ATEMcontrolKern/src/Modelle/SwitcherConnectionState.cs"), @"=>\s*(" + Lit + ")")
+        saetze.UnionWith(Regex.Matches(Lies("001_ATEMcontrolKern/src/Modelle/SwitcherConnectionState.cs"), @"=>\s*(" + Zeichenkette + ")")
             .Select(m => Wert(m.Groups[1].Value)));
         saetze.UnionWith(JsonDocument.Parse(Lies("001_ATEMcontrolKern/src/SuperSource/presets.json")).RootElement
             .GetProperty("packs").EnumerateArray().SelectMany(p => p.GetProperty("chapters").EnumerateArray())

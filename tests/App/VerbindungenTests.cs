@@ -28,12 +28,8 @@ public class VerbindungenTests
     public async Task PlanungDesSimulatorsWirdAufDenMischerUebertragen()
     {
         var modell = Fensterprobe.Modell(Fensterprobe.NeuerOrdner());
-        modell.Atems.SimulatorAnlegenCommand.Execute(null);
-        modell.Atems.GeraetAnlegenCommand.Execute(null);
-        var simulator = modell.Atems.Geraete[0];
-        var mischer = modell.Atems.Geraete[1];
-        await simulator.VerbindenCommand.ExecuteAsync(null);
-        await mischer.VerbindenCommand.ExecuteAsync(null);
+        var simulator = await Fensterprobe.AngelegtUndVerbunden(modell.Atems.SimulatorAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
+        var mischer = await Fensterprobe.AngelegtUndVerbunden(modell.Atems.GeraetAnlegenCommand, modell.Atems.Geraete, a => a.VerbindenCommand);
         var quelle = simulator.Quellen.First();
         quelle.Name = "Kanzel";
         quelle.NameUebernehmenCommand.Execute(null);
