@@ -19,15 +19,14 @@ public sealed class HyperDeckGeraet : Geraet
     /// <summary>Der zuletzt gemeldete Stand — was davon abweicht, geht als Meldung hinaus.</summary>
     private HyperDeckSnapshot _gemeldet;
 
-    public HyperDeckGeraet(SimuliertesHyperDeck? deck = null)
+    public HyperDeckGeraet()
     {
-        Deck = deck ?? new SimuliertesHyperDeck();
         // Der Simulator nimmt Befehle nur „verbunden“ an; Host und Port übergeht er.
         Deck.ConnectAsync("127.0.0.1", 0);
         _gemeldet = Deck.CurrentSnapshot;
     }
 
-    public SimuliertesHyperDeck Deck { get; }
+    public SimuliertesHyperDeck Deck { get; } = new();
 
     public override int Standardport => HyperDeckPorts.Default;
 

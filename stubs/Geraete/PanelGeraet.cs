@@ -14,14 +14,13 @@ public sealed class PanelGeraet : Blockgeraet
     private static readonly string[] Tastenbloecke =
         ["BUTTON KIND", "BUTTON LABEL", .. PanelLevelExtensions.AllCases.Select(e => e.BlockName()), "BUTTON REMOTE"];
 
-    public PanelGeraet(SimuliertesPanel? panel = null)
+    public PanelGeraet()
     {
-        Panel = panel ?? new SimuliertesPanel();
         // Der Simulator nimmt Befehle nur „verbunden“ an; Host und Port übergeht er.
         Panel.ConnectAsync("127.0.0.1", 0);
     }
 
-    public SimuliertesPanel Panel { get; }
+    public SimuliertesPanel Panel { get; } = new();
 
     public override int Standardport => PanelPorts.Default;
 

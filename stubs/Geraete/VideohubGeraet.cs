@@ -13,14 +13,13 @@ public sealed class VideohubGeraet : Blockgeraet
     /// <summary>Der Halter jeder Sperre: ihm zeigt sie sich als „O“, allen anderen als „L“.</summary>
     private readonly Dictionary<int, Sitzung> _sperrer = new();
 
-    public VideohubGeraet(SimuliertesVideohub? hub = null)
+    public VideohubGeraet()
     {
-        Hub = hub ?? new SimuliertesVideohub();
         // Der Simulator nimmt Befehle nur „verbunden“ an; Host und Port übergeht er.
         Hub.ConnectAsync("127.0.0.1", 0);
     }
 
-    public SimuliertesVideohub Hub { get; }
+    public SimuliertesVideohub Hub { get; } = new();
 
     public override int Standardport => 9990;
 
