@@ -147,6 +147,12 @@ public sealed class HyperDeckConnection : IHyperDeckClient, IAsyncDisposable
     /// </summary>
     private TaskCompletionSource<HyperDeckDevice>? _warteAufGeraet;
 
+    /// <summary>
+    /// Held from queuing the reply slot until the write is flushed, so slots and writes keep the
+    /// same order.
+    /// </summary>
+    private readonly SemaphoreSlim _schreibSperre = new(1, 1);
+
     /// <param name="anmeldeFrist">Wie lange der HyperDeck bis zu seiner Gerätemeldung
     /// höchstens braucht — standardmäßig fünf Sekunden.</param>
     public HyperDeckConnection(TimeSpan? anmeldeFrist = null) =>
@@ -446,26 +452,34 @@ public sealed class HyperDeckConnection : IHyperDeckClient, IAsyncDisposable
         NetworkStream strom;
         TaskCompletionSource<HyperDeckResponse> antwort;
 
-        // Checking the state and queuing the reply slot under one lock keeps a parallel disconnect
-        // from leaving a slot nobody completes.
-        lock (_schloss)
+        await _schreibSperre.WaitAsync();
+        try
         {
-            if (_zustand is not SwitcherConnectionState.Connected || this._strom is null)
+            // Checking the state and queuing the reply slot under one lock keeps a parallel disconnect
+            // from leaving a slot nobody completes.
+            lock (_schloss)
             {
-                throw HyperDeckClientException.NotConnected();
+                if (_zustand is not SwitcherConnectionState.Connected || this._strom is null)
+                {
+                    throw HyperDeckClientException.NotConnected();
+                }
+
+                strom = this._strom;
+                antwort = new TaskCompletionSource<HyperDeckResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
+                // Queued before writing, so a reply that arrives quickly already finds its slot.
+                _offeneAntworten.Enqueue(antwort);
             }
 
-            strom = this._strom;
-            antwort = new TaskCompletionSource<HyperDeckResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
-            // Queued before writing, so a reply that arrives quickly already finds its slot.
-            _offeneAntworten.Enqueue(antwort);
+            var rohdaten = System.Text.Encoding.UTF8.GetBytes(befehl);
+            // Sends from different callers are serialized by the write gate, so the reply order
+            // matches the order of the queued slots.
+            await strom.WriteAsync(rohdaten, CancellationToken.None);
+            await strom.FlushAsync();
         }
-
-        var rohdaten = System.Text.Encoding.UTF8.GetBytes(befehl);
-        // Sends from different callers are not serialized against each other. The reply order
-        // depends on the order in which the writes reach the stream.
-        await strom.WriteAsync(rohdaten, CancellationToken.None);
-        await strom.FlushAsync();
+        finally
+        {
+            _schreibSperre.Release();
+        }
 
         // Waits without a timeout; only a reply, a lost connection or a disconnect ends this wait.
         return await antwort.Task;
