@@ -119,6 +119,11 @@ public class SchaltseitenTests
         Assert.Equal(1000, zeilen.Single(z => z.Nummer == zeile.Nummer).Quelle.Nummer);
         Assert.All(zeilen, z => Assert.False(z.ZeigtNamen));
         Assert.True(seite.ViertelObenRechtsKlein);
+
+        // A rejected edit keeps its message through the reload that follows it.
+        var fest = seite.Viertel.Select(v => v.Gross).First(z => z is { IstFest: true })!;
+        fest.Quelle = fest.MoeglicheQuellen.First(q => q.Nummer != fest.Quelle?.Nummer);
+        await Warten.BisAsync(() => seite.Fehler is not null);
     }
 
     [AvaloniaFact]

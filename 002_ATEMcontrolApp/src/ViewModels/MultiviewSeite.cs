@@ -344,7 +344,7 @@ public partial class MultiviewSeiteModell : ObservableObject
         }
         // Reload even after an error, so the row shows what the switcher really holds, not the
         // rejected edit.
-        await LadeAsync();
+        await LadeUndBehalteFehlerAsync();
     }
 
     /// <summary>Wählt ein Multiview an.</summary>
@@ -416,7 +416,7 @@ public partial class MultiviewSeiteModell : ObservableObject
         {
             Fehler = ex.Message;
         }
-        await LadeAsync();
+        await LadeUndBehalteFehlerAsync();
     }
 
     /// <summary>
@@ -460,7 +460,7 @@ public partial class MultiviewSeiteModell : ObservableObject
         {
             Fehler = ex.Message;
         }
-        await LadeAsync();
+        await LadeUndBehalteFehlerAsync();
     }
 
     /// <summary>
@@ -518,7 +518,16 @@ public partial class MultiviewSeiteModell : ObservableObject
         {
             Fehler = ex.Message;
         }
+        await LadeUndBehalteFehlerAsync();
+    }
+
+    /// <summary>Lädt neu und behält die Meldung des Befehls, wenn das Laden selbst keine bringt.</summary>
+    private async Task LadeUndBehalteFehlerAsync()
+    {
+        var fehler = Fehler;
+        var atem = _atem;
         await LadeAsync();
+        if (ReferenceEquals(atem, _atem)) Fehler ??= fehler;
     }
 
     /// <summary>Die Beschriftungen der Alle-Knöpfe.</summary>
