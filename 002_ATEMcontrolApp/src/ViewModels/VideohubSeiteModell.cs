@@ -142,6 +142,13 @@ public partial class VideohubSeiteModell : ObservableObject
         Geraet = "";
     }
 
+    partial void OnVerbundenChanged(bool value)
+    {
+        // A switch flipped while connected takes effect once the page is disconnected.
+        if (!value && _vorgegeben is null && (_verbindung is SimuliertesVideohub) != Simulator)
+            OnSimulatorChanged(Simulator);
+    }
+
     partial void OnSimModellChanged(VideohubModell value)
     {
         EingaengeText = value.InputCount.ToString();
