@@ -20,12 +20,12 @@ public partial class HauptFenster : Window
             if (ziel is null) return;
             if (DataContext is not MischerViewModel vm) return;
             var punkt = e.GetPosition(ziel);
-            // The column is the pointer X divided by nearly the full width, so it is 0 across the
-            // preview and reaches 1 only at the right edge; the row splits the height into 16
+            // The column splits nearly the full width into 2 halves, so it is 0 on the left and 1
+            // on the right; the row splits the height into 16
             // bands, e.g. height 162 gives bands of 10, so Y 45 yields row 4. Math.Max(1, …) keeps
             // the divisor at least 1 when the control is 2 pixels or smaller, avoiding division by
             // zero.
-            vm.VorschauHoverMuSetzen((int)(punkt.X / Math.Max(1, ziel.Bounds.Width - 2)),
+            vm.VorschauHoverMuSetzen((int)(punkt.X / (Math.Max(1, ziel.Bounds.Width - 2) / 2.0)),
                 (int)(punkt.Y / (Math.Max(1, ziel.Bounds.Height - 2) / 16.0)));
         }
 
