@@ -11,6 +11,9 @@ public sealed class PanelConnection : IPanelClient, IAsyncDisposable
     private readonly TimeSpan _anmeldeFrist;
 
     private readonly object _schloss = new();
+    /// <summary>Held from queuing the acknowledgement until the write is flushed, so
+    /// acknowledgements and writes keep the same order.</summary>
+    private readonly SemaphoreSlim _schreibSperre = new(1, 1);
     private TcpClient? _verbindung;
     private NetworkStream? _strom;
     private CancellationTokenSource? _leseAbbruch;
@@ -147,21 +150,26 @@ public sealed class PanelConnection : IPanelClient, IAsyncDisposable
     {
         NetworkStream strom;
         TaskCompletionSource quittung;
-        lock (_schloss)
+        await _schreibSperre.WaitAsync();
+        try
         {
-            // Commands are only accepted once the device has identified itself; during Connecting
-            // this throws.
-            if (_zustand is not SwitcherConnectionState.Connected || _strom is null)
-                throw PanelClientException.NotConnected();
-            strom = _strom;
-            quittung = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            // Queued before writing, so an ACK that arrives before WriteAsync returns still finds
-            // its entry.
-            _offeneQuittungen.Enqueue(quittung);
+            lock (_schloss)
+            {
+                // Commands are only accepted once the device has identified itself; during Connecting
+                // this throws.
+                if (_zustand is not SwitcherConnectionState.Connected || _strom is null)
+                    throw PanelClientException.NotConnected();
+                strom = _strom;
+                quittung = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                // Queued before writing, so an ACK that arrives before WriteAsync returns still finds
+                // its entry.
+                _offeneQuittungen.Enqueue(quittung);
+            }
+            var bytes = Encoding.UTF8.GetBytes(befehl);
+            await strom.WriteAsync(bytes);
+            await strom.FlushAsync();
         }
-        var bytes = Encoding.UTF8.GetBytes(befehl);
-        await strom.WriteAsync(bytes);
-        await strom.FlushAsync();
+        finally { _schreibSperre.Release(); }
         // Completes on ACK, throws CommandRejected on NAK, or throws the disconnect error if the
         // link drops first.
         await quittung.Task;

@@ -23,6 +23,10 @@ public sealed class VideohubConnection : IVideohubClient, IAsyncDisposable
     // `lock` ist hier richtig, weil nirgends darin gewartet wird.
     private readonly object _schloss = new();
 
+    /// <summary>Held from queuing the acknowledgement until the write is flushed, so
+    /// acknowledgements and writes keep the same order.</summary>
+    private readonly SemaphoreSlim _schreibSperre = new(1, 1);
+
     private TcpClient? _verbindung;
     private NetworkStream? _strom;
     private CancellationTokenSource? _leseAbbruch;
@@ -163,25 +167,34 @@ public sealed class VideohubConnection : IVideohubClient, IAsyncDisposable
     {
         NetworkStream strom;
         TaskCompletionSource quittung;
-        lock (_schloss)
+        await _schreibSperre.WaitAsync();
+        try
         {
-            // Commands are refused while still Connecting, so nothing can be queued before the
-            // device has described itself.
-            if (_zustand is not SwitcherConnectionState.Connected || _strom is null)
+            lock (_schloss)
             {
-                throw VideohubClientException.NotConnected();
+                // Commands are refused while still Connecting, so nothing can be queued before the
+                // device has described itself.
+                if (_zustand is not SwitcherConnectionState.Connected || _strom is null)
+                {
+                    throw VideohubClientException.NotConnected();
+                }
+                strom = _strom;
+                quittung = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                // Queued inside the lock before the bytes are written, so an ACK that arrives
+                // immediately always finds its command; acknowledgements are matched purely by order.
+                _offeneQuittungen.Enqueue(quittung);
             }
-            strom = _strom;
-            quittung = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            // Queued inside the lock before the bytes are written, so an ACK that arrives
-            // immediately always finds its command; acknowledgements are matched purely by order.
-            _offeneQuittungen.Enqueue(quittung);
-        }
 
-        var bytes = Encoding.UTF8.GetBytes(befehl);
-        // Writes are not serialised here; two concurrent commands could interleave their bytes.
-        await strom.WriteAsync(bytes);
-        await strom.FlushAsync();
+            var bytes = Encoding.UTF8.GetBytes(befehl);
+            // Writes are serialised by the write gate, so two concurrent commands never
+            // interleave their bytes.
+            await strom.WriteAsync(bytes);
+            await strom.FlushAsync();
+        }
+        finally
+        {
+            _schreibSperre.Release();
+        }
 
         // No timeout: this only ends on ACK, NAK, a connection error or a disconnect, which fails
         // every pending acknowledgement.
