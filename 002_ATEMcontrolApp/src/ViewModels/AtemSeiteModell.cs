@@ -690,6 +690,15 @@ public partial class AtemSeiteModell : ObservableObject
         VerbindungNeuBauen();
     }
 
+    partial void OnVerbundenChanged(bool value)
+    {
+        // A mode switched while connected takes effect once the page is disconnected.
+        if (value || _vorgegeben is not null) return;
+        if ((_verbindung is SimulierterAtem) != Simulator
+            || !Simulator && (_verbindung is AtemAttrappe) != (Testbetrieb || !OperatingSystem.IsWindows()))
+            VerbindungNeuBauen();
+    }
+
     partial void OnSimModellChanged(AtemModell value)
     {
         // Changing the model rebuilds the live simulator's equipment right away, even while
