@@ -35,7 +35,7 @@ public partial class HauptFenster
 
         // Verbindungen
         Resources["AtemEintrag"] = Vorlage(XamlClosure_2.Build_19);
-        Resources["VideohubEintrag"] = Vorlage(_ => AvaloniaXamlLoader.Load(new Uri("avares://ATEMcontrol.App/src/ATEMcontrol_App/Views/VerbindungsLeiste.axaml")));
+        Resources["VideohubEintrag"] = Vorlage(_ => AvaloniaXamlLoader.Load(new Uri("avares://ATEMcontrol.App/src/Views/VerbindungsLeiste.axaml")));
         Resources["SmartControlEintrag"] = Vorlage(_ => GeraetZeileBauen());
         Resources["GeraeteEintrag"] = Vorlage(_ => BaueGeraeteEintrag());
         Resources["MeldungsZeile"] = Vorlage(_ => BaueMeldungsZeile());
