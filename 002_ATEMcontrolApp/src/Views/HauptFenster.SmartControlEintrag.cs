@@ -276,7 +276,7 @@ public partial class HauptFenster : Window
         return zeile;
     }
 
-#if false // Steht auch in HauptFenster.12.axaml.cs.
+#if false // Steht auch in HauptFenster.MacrosUndReiter.cs.
     /// <summary>
     /// FindResource returns null for an unknown key. The "as IBrush" casts then leave Fill or
     /// Foreground unset instead of throwing.
@@ -292,7 +292,7 @@ public partial class HauptFenster : Window
     /// </summary>
     private static object? Satz(string text) => new SatzExtension(text).ProvideValue(null!);
 
-#if false // Steht auch in HauptFenster.8.axaml.cs.
+#if false // Steht auch in HauptFenster.HyperDeckBlock.cs.
     /// <summary>
     /// Setzen binds the property when the value is an IBinding and sets it once otherwise. This
     /// lets the Satz results work either way.
