@@ -11,13 +11,13 @@ using Avalonia.Media;
 
 public partial class HauptFenster : Window
 {
-    private partial class XamlClosure_2
+    private partial class VorlagenBauer
     {
         /// <summary>
         /// Builds one input row as a bordered four-column grid; its bindings resolve against
         /// whatever data context the row receives.
         /// </summary>
-        public static object Build_29(IServiceProvider? serviceProvider)
+        public static object BaueAuxZeile(IServiceProvider? serviceProvider)
         {
             var zeile = new Border();
             zeile.Classes.Add("zeile");
@@ -62,7 +62,7 @@ public partial class HauptFenster : Window
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Margin = new Thickness(0.0d, 0.0d, 8.0d, 0.0d),
-                ItemTemplate = new FuncDataTemplate<QuellenZeile>((quelle, _) => (Control)Build_30(null))
+                ItemTemplate = new FuncDataTemplate<QuellenZeile>((quelle, _) => (Control)BaueAuxQuellenName(null))
             };
             Grid.SetColumn(quellenAuswahl, 2);
             quellenAuswahl.Bind(ItemsControl.ItemsSourceProperty, new Binding("MoeglicheQuellen"));
@@ -74,7 +74,7 @@ public partial class HauptFenster : Window
             return zeile;
         }
 
-        public static object Build_30(IServiceProvider? serviceProvider)
+        public static object BaueAuxQuellenName(IServiceProvider? serviceProvider)
         {
             var text = new TextBlock
             {

@@ -11,9 +11,9 @@ namespace ATEMcontrol.App.Views;
 
 public partial class HauptFenster : global::Avalonia.Controls.Window
 {
-    private partial class XamlClosure_2
+    private partial class VorlagenBauer
     {
-        public static object Build_66(System.IServiceProvider param)
+        public static object BaueDeckReiter(System.IServiceProvider param)
         {
             var reiter = new Button();
             reiter.Classes.Add("reiter");
@@ -56,7 +56,7 @@ public partial class HauptFenster : global::Avalonia.Controls.Window
             return reiter;
         }
 
-        public static object Build_67(System.IServiceProvider param)
+        public static object BaueClipZeile(System.IServiceProvider param)
         {
             var zeile = new Border();
             zeile.Classes.Add("zeile");

@@ -11,13 +11,13 @@ namespace ATEMcontrol.App.Views
 {
     public partial class HauptFenster : Window
     {
-        private partial class XamlClosure_2
+        private partial class VorlagenBauer
         {
             /// <summary>
             /// Builds one layer row against the data context; every binding path is resolved on
             /// that context when the row is shown.
             /// </summary>
-            public static object Build_53(IServiceProvider serviceProvider)
+            public static object BaueFensterZeile(IServiceProvider serviceProvider)
             {
                 var zeile = new Border();
                 zeile.Classes.Add("zeile");
@@ -57,9 +57,9 @@ namespace ATEMcontrol.App.Views
                 Grid.SetColumn(quelle, 2);
                 quelle.Bind(ComboBox.ItemsSourceProperty, new Binding("MoeglicheQuellen"));
                 quelle.Bind(ComboBox.SelectedItemProperty, new Binding("Quelle"));
-                // Each entry in the source list is drawn by Build_54 with the same service
+                // Each entry in the source list is drawn by BaueFensterQuellenName with the same service
                 // provider, so entries look the same in the list and in the closed box.
-                quelle.ItemTemplate = new FuncDataTemplate<QuellenZeile>((eintrag, namensraum) => (Control)Build_54(serviceProvider));
+                quelle.ItemTemplate = new FuncDataTemplate<QuellenZeile>((eintrag, namensraum) => (Control)BaueFensterQuellenName(serviceProvider));
                 kopf.Children.Add(quelle);
 
                 // Size starts at 0.07 rather than 0, so the slider cannot shrink the layer to

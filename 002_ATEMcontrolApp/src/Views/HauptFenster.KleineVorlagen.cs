@@ -21,42 +21,42 @@ namespace ATEMcontrol.App.Views
 {
     public partial class HauptFenster : global::Avalonia.Controls.Window
     {
-        private partial class XamlClosure_2
+        private partial class VorlagenBauer
         {
             private static void SetzeVordergrund(TextBlock text, string schluessel, IServiceProvider dienste)
             {
                 text.SetValue(TextBlock.ForegroundProperty, new StaticResourceExtension(schluessel).ProvideValue(dienste));
             }
 
-            public static object Build_54(IServiceProvider dienste)
+            public static object BaueFensterQuellenName(IServiceProvider dienste)
             {
                 var text = new TextBlock { FontSize = 12.5 };
                 text.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return text;
             }
 
-            public static object Build_55(IServiceProvider dienste)
+            public static object BaueNamensText(IServiceProvider dienste)
             {
                 var text = new TextBlock { FontSize = 12 };
                 text.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return text;
             }
 
-            public static object Build_56(IServiceProvider dienste)
+            public static object BaueNamensTextDoppel(IServiceProvider dienste)
             {
                 var text = new TextBlock { FontSize = 12 };
                 text.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return text;
             }
 
-            public static object Build_57(IServiceProvider dienste)
+            public static object BaueBeschriftungsText(IServiceProvider dienste)
             {
                 var text = new TextBlock { FontSize = 12 };
                 text.Bind(TextBlock.TextProperty, new Binding("Beschriftung"));
                 return text;
             }
 
-            public static object Build_58(IServiceProvider dienste)
+            public static object BauePlattenLeiste(IServiceProvider dienste)
             {
                 return new StackPanel
                 {
@@ -65,7 +65,7 @@ namespace ATEMcontrol.App.Views
                 };
             }
 
-            public static object Build_59(IServiceProvider dienste)
+            public static object BauePlattenChip(IServiceProvider dienste)
             {
                 var rahmen = new Border();
                 rahmen.Classes.Add("chip");
@@ -78,7 +78,7 @@ namespace ATEMcontrol.App.Views
                 return rahmen;
             }
 
-            public static object Build_60(IServiceProvider dienste)
+            public static object BaueInhaltsZeile(IServiceProvider dienste)
             {
                 var raster = new Grid
                 {
@@ -111,7 +111,7 @@ namespace ATEMcontrol.App.Views
                 return raster;
             }
 
-            public static object Build_61(IServiceProvider dienste)
+            public static object BaueSchreibtischZeile(IServiceProvider dienste)
             {
                 var raster = new Grid { Margin = new Thickness(0, 2, 0, 2) };
                 raster.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto) { SharedSizeGroup = "VorschauZiel" });

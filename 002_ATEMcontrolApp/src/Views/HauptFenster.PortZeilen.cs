@@ -12,13 +12,13 @@ namespace ATEMcontrol.App.Views
 {
     public partial class HauptFenster : Window
     {
-        private partial class XamlClosure_2
+        private partial class VorlagenBauer
         {
             /// <summary>
-            /// Builds one row with a fixed label column and a name column. Build_63 and Build_64
+            /// Builds one row with a fixed label column and a name column. BaueEingangsName and BaueAusgangsName
             /// repeat this layout, so a change to it must be made in all three.
             /// </summary>
-            public static object Build_62(IServiceProvider serviceProvider)
+            public static object BaueVerkabelungsZeile(IServiceProvider serviceProvider)
             {
                 // Yields null when the root object is not a HauptFenster. The Foreground lookup
                 // allows for that with root?.
@@ -63,10 +63,10 @@ namespace ATEMcontrol.App.Views
             }
 
             /// <summary>
-            /// Editable name row. Unlike Build_62, the value is committed by the window's handlers
+            /// Editable name row. Unlike BaueVerkabelungsZeile, the value is committed by the window's handlers
             /// and rejection is shown.
             /// </summary>
-            public static object Build_63(IServiceProvider serviceProvider)
+            public static object BaueEingangsName(IServiceProvider serviceProvider)
             {
                 HauptFenster root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as HauptFenster;
 
@@ -110,7 +110,7 @@ namespace ATEMcontrol.App.Views
                 return border;
             }
 
-            public static object Build_64(IServiceProvider serviceProvider)
+            public static object BaueAusgangsName(IServiceProvider serviceProvider)
             {
                 HauptFenster root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as HauptFenster;
 
@@ -151,7 +151,7 @@ namespace ATEMcontrol.App.Views
             /// <summary>
             /// An empty WrapPanel moves children to a new line when width runs out.
             /// </summary>
-            public static object Build_65(IServiceProvider serviceProvider)
+            public static object BaueGeraeteUmbruch(IServiceProvider serviceProvider)
             {
                 return new WrapPanel();
             }

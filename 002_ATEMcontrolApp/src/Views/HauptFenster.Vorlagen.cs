@@ -34,7 +34,7 @@ public partial class HauptFenster
         ITemplate<Panel?> Leiste(Func<IServiceProvider, object> bauen) => new FuncTemplate<Panel?>(() => (Panel)bauen(dienste));
 
         // Verbindungen
-        Resources["AtemEintrag"] = Vorlage(XamlClosure_2.Build_19);
+        Resources["AtemEintrag"] = Vorlage(VorlagenBauer.BaueAtemEintrag);
         Resources["VideohubEintrag"] = Vorlage(_ => AvaloniaXamlLoader.Load(new Uri("avares://ATEMcontrol.App/src/Views/VerbindungsLeiste.axaml")));
         Resources["SmartControlEintrag"] = Vorlage(_ => GeraetZeileBauen());
         Resources["GeraeteEintrag"] = Vorlage(_ => BaueGeraeteEintrag());
@@ -45,7 +45,7 @@ public partial class HauptFenster
 
         // Mischer: Eingänge und Ausgänge, Macros, Tally, Multiview
         Resources["ZeileMitStatus"] = Vorlage(_ => ZeileMitStatusBauen());
-        Resources["AuxZeile"] = Vorlage(XamlClosure_2.Build_29);
+        Resources["AuxZeile"] = Vorlage(VorlagenBauer.BaueAuxZeile);
         Resources["ProgrammZeile"] = ProgrammZeilenVorlage;
         Resources["ReiterLeiste"] = ReiterLeistenVorlage;
         Resources["Reiter"] = ReiterVorlage;
@@ -56,26 +56,26 @@ public partial class HauptFenster
         Resources["TitelAnzahl"] = TitelAnzahlVorlage();
 
         // SuperSource
-        Resources["FensterBearbeiten"] = Vorlage(XamlClosure_2.Build_53);
-        Resources["VorlagenKachel"] = Vorlage(XamlClosure_2.Build_48);
+        Resources["FensterBearbeiten"] = Vorlage(VorlagenBauer.BaueFensterZeile);
+        Resources["VorlagenKachel"] = Vorlage(VorlagenBauer.BaueVorlagenKachel);
         Resources["GrafikQuelle"] = Vorlage(_ => ErzeugeQuellenAuswahl());
         Resources["WaagerechteQuellen"] = new FuncTemplate<Panel?>(ErzeugeWaagerechtesPanel);
 
         // Streaming und Aufnahme, Übersicht, Schreibtisch
-        Resources["PlattenLeiste"] = Leiste(XamlClosure_2.Build_58);
-        Resources["PlattenChip"] = Vorlage(XamlClosure_2.Build_59);
-        Resources["InhaltsZeile"] = Vorlage(XamlClosure_2.Build_60);
-        Resources["SchreibtischZeile"] = Vorlage(XamlClosure_2.Build_61);
-        Resources["VerkabelungsZeile"] = Vorlage(XamlClosure_2.Build_62);
+        Resources["PlattenLeiste"] = Leiste(VorlagenBauer.BauePlattenLeiste);
+        Resources["PlattenChip"] = Vorlage(VorlagenBauer.BauePlattenChip);
+        Resources["InhaltsZeile"] = Vorlage(VorlagenBauer.BaueInhaltsZeile);
+        Resources["SchreibtischZeile"] = Vorlage(VorlagenBauer.BaueSchreibtischZeile);
+        Resources["VerkabelungsZeile"] = Vorlage(VorlagenBauer.BaueVerkabelungsZeile);
 
         // Videohub
-        Resources["EingangsName"] = Vorlage(XamlClosure_2.Build_63);
-        Resources["AusgangsName"] = Vorlage(XamlClosure_2.Build_64);
+        Resources["EingangsName"] = Vorlage(VorlagenBauer.BaueEingangsName);
+        Resources["AusgangsName"] = Vorlage(VorlagenBauer.BaueAusgangsName);
 
         // HyperDeck
-        Resources["GeraeteUmbruch"] = Leiste(XamlClosure_2.Build_65);
-        Resources["DeckReiter"] = Vorlage(XamlClosure_2.Build_66);
-        Resources["ClipZeile"] = Vorlage(XamlClosure_2.Build_67);
+        Resources["GeraeteUmbruch"] = Leiste(VorlagenBauer.BaueGeraeteUmbruch);
+        Resources["DeckReiter"] = Vorlage(VorlagenBauer.BaueDeckReiter);
+        Resources["ClipZeile"] = Vorlage(VorlagenBauer.BaueClipZeile);
         Resources["DeckBlock"] = Vorlage(GeraeteBlockBauen);
         Resources["AufnahmeZeile"] = Vorlage(BaueAufnahmeZeile);
         Resources["EinschubKarte"] = Vorlage(BaueEinschubKarte);

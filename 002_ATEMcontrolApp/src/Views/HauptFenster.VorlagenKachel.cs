@@ -9,9 +9,9 @@ namespace ATEMcontrol.App.Views
 {
     public partial class HauptFenster : Window
     {
-        private partial class XamlClosure_2
+        private partial class VorlagenBauer
         {
-            public static object Build_48(IServiceProvider serviceProvider)
+            public static object BaueVorlagenKachel(IServiceProvider serviceProvider)
             {
                 var tafel = new Border
                 {

@@ -13,14 +13,14 @@ namespace ATEMcontrol.App.Views
     /// </summary>
     public partial class HauptFenster : Window
     {
-        private partial class XamlClosure_2
+        private partial class VorlagenBauer
         {
             /// <summary>
             /// Builds one device entry whose bindings all resolve against the entry's DataContext.
             /// Layout is a vertical stack: a wrapping row of controls, then device info, the
             /// equipment action and the error box.
             /// </summary>
-            public static object Build_19(System.IServiceProvider dienste)
+            public static object BaueAtemEintrag(System.IServiceProvider dienste)
             {
                 // Lets a value from Satz be either a binding or a plain value. A binding must go
                 // through Bind, because SetValue would store the binding object itself as the
