@@ -52,7 +52,7 @@ public readonly record struct Farbe : System.IEquatable<Farbe>
     }
 }
 
-/// <summary>Die Formmaske eines Fensters: die Stanze des Vordergrunds sowie Fläche und Rahmen (PLN-094).</summary>
+/// <summary>Die Formmaske eines Fensters: die Stanze des Vordergrunds sowie Fläche und Rahmen.</summary>
 public sealed record Maskenentwurf
 {
     /// <summary>Der Stil der Stanze.</summary>

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace ATEMcontrol.Kern.SuperSource;
 
 /// <summary>
-/// Liest den Katalog der Vorlagen, die der Dienst mit seinen Ressourcen mitbringt (PLN-002).
+/// Liest den Katalog der Vorlagen, die der Dienst mit seinen Ressourcen mitbringt.
 /// </summary>
 public static class PresetKatalogLeser
 {
@@ -54,6 +54,6 @@ public static class PresetKatalogLeser
         }
     }
 
-    /// <summary>Liest einen Strom als Katalog der Vorlagen (PLN-002).</summary>
+    /// <summary>Liest einen Strom als Katalog der Vorlagen.</summary>
     public static PresetCatalog Lies(System.IO.Stream strom) => System.Text.Json.JsonSerializer.Deserialize<PresetCatalog>(strom) ?? PresetCatalog.Empty;
 }

@@ -1,7 +1,7 @@
 namespace ATEMcontrol.Kern.SuperSource;
 
 /// <summary>
-/// Ein Still, den ein Medienspeicher des Tisches halten soll (PLN-095).
+/// Ein Still, den ein Medienspeicher des Tisches halten soll.
 /// </summary>
 public sealed record StillBild
 {

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace ATEMcontrol.Kern.SuperSource;
 
 /// <summary>
-/// Ein Bildfenster im Entwurf, noch ehe der Tisch es schaltet (PLN-092).
+/// Ein Bildfenster im Entwurf, noch ehe der Tisch es schaltet.
 /// </summary>
 /// <remarks>
 /// Die Maße gelten, anders als bei SuperSourceRect, in der Einheit des Tisches.
@@ -61,7 +61,7 @@ public sealed record SuperSourceBox
     public const double FrameHeight = 18;
 
     /// <summary>
-    /// Der von diesem Fenster belegte Teil der Leinwand, bezogen auf deren Breite und Höhe (PLN-092).
+    /// Der von diesem Fenster belegte Teil der Leinwand, bezogen auf deren Breite und Höhe.
     /// </summary>
     public SuperSourceRect UnitRect
     {

@@ -4,12 +4,12 @@ using ATEMcontrol.Kern.Atem;
 namespace ATEMcontrol.Kern.SuperSource;
 
 /// <summary>
-/// Die Paarung von Füllung und Stanze für den Super-Source, wie der Videotisch sie führt (PLN-090).
+/// Die Paarung von Füllung und Stanze für den Super-Source, wie der Videotisch sie führt.
 /// </summary>
 public static class SuperSourceGrafik
 {
     /// <summary>
-    /// Die Quelle der Stanze zu einer Füllung (PLN-090).
+    /// Die Quelle der Stanze zu einer Füllung.
     /// </summary>
     /// <remarks>
     /// Ist die Füllung die eines Medienspielers und folgt ihr unmittelbar dessen Stanzenquelle, wird diese
@@ -39,7 +39,7 @@ public static class SuperSourceGrafik
     }
 
     /// <summary>
-    /// Die Quellen, die als Füllung angeboten werden, samt der Farbgeneratoren (PLN-090).
+    /// Die Quellen, die als Füllung angeboten werden, samt der Farbgeneratoren.
     /// </summary>
     /// <remarks>
     /// Die Füllungen der Medienspieler stehen vorn, dahinter folgen Kameras und Farbgeneratoren.

@@ -4,7 +4,7 @@ using System.Linq;
 namespace ATEMcontrol.Kern.SuperSource;
 
 /// <summary>
-/// Erzeugt den Text eines Makros, das die Fenster des Super-Source am Tisch einstellt (PLN-096).
+/// Erzeugt den Text eines Makros, das die Fenster des Super-Source am Tisch einstellt.
 /// </summary>
 public static class SuperSourceMacroXml
 {

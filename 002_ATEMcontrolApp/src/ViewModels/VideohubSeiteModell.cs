@@ -26,7 +26,7 @@ public partial class VideohubSeiteModell : ObservableObject
     internal IVideohubClient Verbindung => _verbindung;
 
     /// <summary>
-    /// Das Geräte-Fenster (checklist 3.6) hat den Klapper der Adresse als Meldung
+    /// Das Geräte-Fenster hat den Klapper der Adresse als Meldung
     /// heraufgegeben — wer hier dem Gerät folgt, lässt ihn hier laufen.
     /// </summary>
     public Action<string>? AdresseHatGeklappt { get; set; }
@@ -49,7 +49,7 @@ public partial class VideohubSeiteModell : ObservableObject
     private bool _geschlossen;
 
     /// <summary>
-    /// Die Ausstattung aller verfügbaren Modelle (Produktakte 3.3).
+    /// Die Ausstattung aller verfügbaren Modelle.
     /// </summary>
     public IReadOnlyList<VideohubModell> SimModelle { get; } = VideohubModelle.Alle;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(Anzeigename))] private VideohubModell _simModell = VideohubModelle.Voreinstellung;
@@ -57,7 +57,7 @@ public partial class VideohubSeiteModell : ObservableObject
     [ObservableProperty] private string _ausgaengeText = VideohubModelle.Voreinstellung.OutputCount.ToString();
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(ZeigtModellwahl))] [NotifyPropertyChangedFor(nameof(ZeigtFreiePortzahl))] private bool _eigenePortzahl;
 
-    /// <param name="speicher">Beweisstube: die frische App schreibt in sie, statt Zuhause.</param>
+    /// <param name="speicher">Die frische App schreibt in ihn, statt Zuhause.</param>
     public VideohubSeiteModell(IVideohubClient? verbindung = null, SimulatorSpeicher? speicher = null)
     {
         _aufOberflaeche = NachOberflaeche;
@@ -67,8 +67,8 @@ public partial class VideohubSeiteModell : ObservableObject
         Horche();
     }
 
-    /// <param name="eintrag">Von einem gespeicherten Gerät (ATEM-checklist.md 3.6).</param>
-    /// <param name="aufOberflaeche">Wo Meldungen aufgefangen werden — hinausgeschoben, damit der Beweis ohne Fenster läuft.</param>
+    /// <param name="eintrag">Von einem gespeicherten Gerät.</param>
+    /// <param name="aufOberflaeche">Wo Meldungen aufgefangen werden — hinausgeschoben, damit es ohne Fenster läuft.</param>
     public VideohubSeiteModell(GeraetEintrag eintrag, IVideohubClient? verbindung = null, SimulatorSpeicher? speicher = null, Action<Action>? aufOberflaeche = null)
     {
         _eintrag = eintrag;
@@ -276,8 +276,7 @@ public partial class VideohubSeiteModell : ObservableObject
     }
 
     /// <summary>
-    /// Übernimmt den Stand — die Zeilen bleiben stehen: Eintipparbeit und Leserille
-    /// (ATEM-checklist.md 3.6).
+    /// Übernimmt den Stand — die Zeilen bleiben stehen: Eintipparbeit und Leserille.
     /// </summary>
     private void UebernimmStand(VideohubSnapshot stand)
     {
@@ -466,7 +465,7 @@ public partial class VideohubSeiteModell : ObservableObject
 
     /// <summary>
     /// Die Ausstattung dieses Tabs — mit ihr stimmt sich ein bisher unbekannter
-    /// Sim anderswo ab (ATEM-checklist.md 3.5).
+    /// Sim anderswo ab.
     /// </summary>
     public VideohubSnapshot? NimmAusstattungAb()
     {
@@ -483,9 +482,9 @@ public partial class VideohubSeiteModell : ObservableObject
     }
 
     /// <summary>
-    /// Der Hinweis unter der Namenszeile (ATEM-checklist.md 3.5): ein Sim hat
+    /// Der Hinweis unter der Namenszeile: ein Sim hat
     /// keinen Strom — sein Stand bleibt in der App, übertragen wird er über
-    /// „Übertragen“ (ATEM-checklist.md 3.1).
+    /// „Übertragen“.
     /// </summary>
     public string SimulatorHinweis => Simulator
         ? Localization.L("Der Stand bleibt in der App. Zum echten Router kommt er über „Übertragen“.")
