@@ -45,11 +45,11 @@ public static class Maskenvorschau
                 for (var x = 0; x < bild.Breite; x++)
                 {
                     var quelle = start + x * 4;
-                    var ziel2 = x * 4;
-                    zeile[ziel2] = bild.Argb[quelle + 3];        // B
-                    zeile[ziel2 + 1] = bild.Argb[quelle + 2];    // G
-                    zeile[ziel2 + 2] = bild.Argb[quelle + 1];    // R
-                    zeile[ziel2 + 3] = bild.Argb[quelle];        // A
+                    var zielstelle = x * 4;
+                    zeile[zielstelle] = bild.Argb[quelle + 3];        // B
+                    zeile[zielstelle + 1] = bild.Argb[quelle + 2];    // G
+                    zeile[zielstelle + 2] = bild.Argb[quelle + 1];    // R
+                    zeile[zielstelle + 3] = bild.Argb[quelle];        // A
                 }
                 // Each row is placed at its RowBytes offset, since the bitmap stride can exceed
                 // width × 4.

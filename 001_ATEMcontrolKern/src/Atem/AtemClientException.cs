@@ -168,16 +168,16 @@ public sealed class AtemClientException : Exception
 
         // Any other exception keeps its type name in the text, so the user can quote it even
         // though the kind is only ConnectionFailed or OperationFailed.
-        var text2 = Kurz(fehler.Message);
+        var meldung = Kurz(fehler.Message);
         var typ = fehler.GetType().Name;
 
         return beimVerbinden
             ? new AtemClientException(AtemClientErrorKind.ConnectionFailed,
-                $"Verbindung fehlgeschlagen: Unerwarteter Fehler ({typ}: {text2}). " +
+                $"Verbindung fehlgeschlagen: Unerwarteter Fehler ({typ}: {meldung}). " +
                 "Prüfe Adresse und Netzwerk.",
                 innen: fehler)
             : new AtemClientException(AtemClientErrorKind.OperationFailed,
-                $"Unerwarteter Fehler ({typ}: {text2}).",
+                $"Unerwarteter Fehler ({typ}: {meldung}).",
                 innen: fehler);
     }
 

@@ -106,24 +106,24 @@ internal static class ProjektNamen
     /// </summary>
     public static string Gekuerzt(string name, int hoechstens, out bool gekuerzt)
     {
-        var gekuerzt2 = name.Trim();
-        gekuerzt = gekuerzt2.Length > hoechstens;
+        var getrimmt = name.Trim();
+        gekuerzt = getrimmt.Length > hoechstens;
         if (!gekuerzt)
         {
-            return gekuerzt2;
+            return getrimmt;
         }
 
         var stelle = hoechstens;
         // If the last kept char would be the first half of a surrogate pair, it is dropped too, so
         // the cut never splits one character in two.
-        if (char.IsHighSurrogate(gekuerzt2[stelle - 1]))
+        if (char.IsHighSurrogate(getrimmt[stelle - 1]))
         {
             stelle--;
         }
 
         // Trailing spaces left by the cut are removed, so "Cam 1" cut at 4 gives "Cam" and not
         // "Cam ".
-        return gekuerzt2.Substring(0, stelle).TrimEnd();
+        return getrimmt.Substring(0, stelle).TrimEnd();
     }
 
     /// <summary>

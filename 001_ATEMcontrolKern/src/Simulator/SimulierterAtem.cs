@@ -231,7 +231,7 @@ public sealed class SimulierterAtem : IAtemClient, IAsyncDisposable
             // Ansichten und SuperSources werden übernommen; was auf die neue Ausstattung nicht mehr
             // passt, fällt auf den Werkszustand zurück.
             var vorhanden = eingaenge.Select(e => e.Id).ToHashSet();
-            var multiviews2 = werk.Multiviews
+            var neueMultiviews = werk.Multiviews
                 .Select(ansicht =>
                 {
                     var frueher = alt.Multiviews.FirstOrDefault(f => f.Nummer == ansicht.Nummer);
@@ -285,10 +285,10 @@ public sealed class SimulierterAtem : IAtemClient, IAsyncDisposable
             _inhalt = werk with
             {
                 Ausstattung = werk.Ausstattung with { Inputs = eingaenge, AuxOutputs = auxOutputs },
-                Multiviews = multiviews2,
+                Multiviews = neueMultiviews,
                 SuperSources = supersources,
             };
-            multiviews = multiviews2;
+            multiviews = neueMultiviews;
             // Streaming und Aufnahme sind flüchtig — wie bei Uebernehmen auch.
             SetzeStreamUndAufnahmeZurueck();
         }

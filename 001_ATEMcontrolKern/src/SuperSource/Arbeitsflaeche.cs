@@ -56,15 +56,15 @@ public static class Arbeitsflaeche
 
         // Disabled windows are ignored; checking from the highest index down returns the front
         // window where windows overlap.
-        foreach(SuperSourceBox fenster2 in fenster.Where(static f => f.IsEnabled).OrderByDescending(static f => f.Index))
+        foreach(SuperSourceBox box in fenster.Where(static f => f.IsEnabled).OrderByDescending(static f => f.Index))
         {
-            SuperSourceRect r = fenster2.UnitRect;
+            SuperSourceRect r = box.UnitRect;
             double x = r.X * breite;
             double y = r.Y * hoehe;
             // Edges are inclusive, so a point on a shared border hits the front window.
             if(px >= x && px <= x + (r.Width * breite) && py >= y && py <= y + (r.Height * hoehe))
             {
-                return fenster2.Index;
+                return box.Index;
             }
         }
 
