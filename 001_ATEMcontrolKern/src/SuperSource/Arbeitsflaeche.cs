@@ -38,9 +38,9 @@ public static class Arbeitsflaeche
         }
 
         // Punkte in Einheiten umrechnen: die Fläche ist 32 Einheiten breit und 18 hoch.
-        double dx = dxPunkte / breite * 32.0;
+        double dx = dxPunkte / breite * SuperSourceBox.FrameWidth;
         // Example: dragging 100 points down on a 360-point-high canvas gives -5 units.
-        double dy = -dyPunkte / hoehe * 18.0; // Bildschirm-Y zeigt nach unten, Einheiten-Y nach oben
+        double dy = -dyPunkte / hoehe * SuperSourceBox.FrameHeight; // Bildschirm-Y zeigt nach unten, Einheiten-Y nach oben
         // Snaps the absolute target, not the delta, so a start position off the grid is pulled
         // onto it.
         return (Runde(startX + dx, raster), Runde(startY + dy, raster));

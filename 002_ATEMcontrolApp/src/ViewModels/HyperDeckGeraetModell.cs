@@ -220,7 +220,7 @@ public partial class HyperDeckGeraetModell : ObservableObject
         try
         {
             // Every recorder is reached on the fixed port 9993; only the address can be set.
-            await _verbindung.ConnectAsync(Adresse.Trim(), 9993);
+            await _verbindung.ConnectAsync(Adresse.Trim(), HyperDeckPorts.Default);
             Zustand = _verbindung.ConnectionState.Beschreibung.L();
             // Verbunden must be set before UebernimmStand, because UebersichtText returns an empty
             // text while not connected.

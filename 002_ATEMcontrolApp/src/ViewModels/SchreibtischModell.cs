@@ -267,7 +267,7 @@ public partial class SchreibtischModell : ObservableObject
     {
         // Grows only, to at most 288 rows; a device with fewer outputs never makes the map
         // shorter.
-        for (var a = Verkabelung.Count + 1; a <= Math.Min(ausgaenge, 288); a++)
+        for (var a = Verkabelung.Count + 1; a <= Math.Min(ausgaenge, SchreibtischEinstellungen.HoechsteAusgangsnummer); a++)
             Verkabelung.Add(NeueZeile(a, ""));
     }
 

@@ -226,7 +226,7 @@ public partial class SmartControlSeiteModell : ObservableObject
         Fehler = null;
         try
         {
-            var geraet = await _verbindung.ConnectAsync(Adresse.Trim(), 9991, abbruch: default);
+            var geraet = await _verbindung.ConnectAsync(Adresse.Trim(), PanelPorts.Default, abbruch: default);
             Geraet = Localization.L("%1$@ · %2$@ Tasten · %3$@×%4$@",
                                     geraet.Model, $"{geraet.InputCount}",
                                     $"{geraet.InputsAcross}", $"{geraet.InputsDown}");

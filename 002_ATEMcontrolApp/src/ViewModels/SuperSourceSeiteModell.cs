@@ -187,12 +187,12 @@ namespace ATEMcontrol.App.ViewModels
         public ObservableCollection<KapitelZeile> KapitelStatisch { get; } = [];
 
         /// <summary>Die Weite und Höhe, in der eine Vorschaukachel liegt.</summary>
-        public double VorschauBreite => 480;
+        public double VorschauBreite => FensterZeile.VorschauBreite;
         /// <summary>Siehe <see cref="VorschauBreite"/>.</summary>
-        public double VorschauHoehe  => 270;
+        public double VorschauHoehe  => FensterZeile.VorschauHoehe;
         /// <summary>Siehe <see cref="VorschauBreite"/>.</summary>
-        public double KachelBreite => 160;
-        public double KachelHoehe  => 90;
+        public double KachelBreite => VorlagenKachel.Breite;
+        public double KachelHoehe  => VorlagenKachel.Hoehe;
 
         /// <summary>Die vier Fenster der Anzeige.</summary>
         public ObservableCollection<FensterZeile> Fenster { get; } = [];

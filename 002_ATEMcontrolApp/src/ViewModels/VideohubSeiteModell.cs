@@ -423,7 +423,7 @@ public partial class VideohubSeiteModell : ObservableObject
             eingaenge < 1 ||
             ausgaenge < 1)
         {
-            Fehler = Localization.L("Bitte ganze Zahlen von 1 bis %@ eintragen.", $"{288}");
+            Fehler = Localization.L("Bitte ganze Zahlen von 1 bis %@ eintragen.", $"{VideohubModelle.GroesstePortzahl}");
             return;
         }
         Fehler = null;
