@@ -144,7 +144,7 @@ public sealed class AtemComVerbindung : IAtemClient, IAsyncDisposable
         });
         // The result does not depend on iterator order; it is sorted by ascending input ID.
         eingaenge.Sort((a, b) => a.Id.CompareTo(b.Id));
-        return (IReadOnlyList<SwitcherInput>)eingaenge;
+        return eingaenge;
     });
 
     public Task SetLongNameAsync(long inputId, string name)
@@ -197,7 +197,7 @@ public sealed class AtemComVerbindung : IAtemClient, IAsyncDisposable
             });
         });
         ausgaenge.Sort((a, b) => a.Id.CompareTo(b.Id));
-        return (IReadOnlyList<SwitcherAuxOutput>)ausgaenge;
+        return ausgaenge;
     });
 
     public Task SetAuxSourceAsync(long auxId, long sourceId)
@@ -234,7 +234,7 @@ public sealed class AtemComVerbindung : IAtemClient, IAsyncDisposable
                 HasUnsupportedOps = nichtUnterstuetzt,
             });
         }
-        return (IReadOnlyList<SwitcherMacro>)liste;
+        return liste;
     });
 
     public Task<MacroRunStatus> FetchMacroRunStatusAsync() => Ausfuehren<MacroRunStatus>(() =>
@@ -279,7 +279,7 @@ public sealed class AtemComVerbindung : IAtemClient, IAsyncDisposable
                 Boxes = LiesFenster(superSource),
             });
         });
-        return (IReadOnlyList<SuperSourceState>)liste;
+        return liste;
     });
 
     public Task SetSuperSourceArtAsync(
@@ -489,7 +489,7 @@ public sealed class AtemComVerbindung : IAtemClient, IAsyncDisposable
     {
         var gefunden = new List<MultiviewStand>();
         MitMultiviews((multiview, nummer) => gefunden.Add(LiesMultiview(multiview, nummer)));
-        return (IReadOnlyList<MultiviewStand>)gefunden;
+        return gefunden;
     });
 
     public Task SetMultiviewWindowSourceAsync(int multiviewIndex, int windowIndex, long inputId)

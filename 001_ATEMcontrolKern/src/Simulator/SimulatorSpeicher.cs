@@ -167,10 +167,9 @@ public sealed class SimulatorSpeicher
                 File.Move(altPfad, geraetelPfad, overwrite: false);
 
             // A device already in the list keeps its entry and model; only the file is moved.
-            IReadOnlyList<Einstellungen.GeraetEintrag> neu = hatEigene
+            return hatEigene
                 ? liste
                 : [.. liste, new Einstellungen.GeraetEintrag { Kennung = kennung, SimModell = name }];
-            return neu;
         }
         catch (Exception)
         {

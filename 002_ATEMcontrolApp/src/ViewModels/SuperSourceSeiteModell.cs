@@ -803,7 +803,7 @@ namespace ATEMcontrol.App.ViewModels
                 {
                     // If the player is not among the offered art sources, the previous choice
                     // stays rather than becoming null.
-                    GrafikQuelle = GrafikQuellen.FirstOrDefault(q => (long?)q.Nummer == spieler) ?? GrafikQuelle;
+                    GrafikQuelle = GrafikQuellen.FirstOrDefault(q => q.Nummer == spieler) ?? GrafikQuelle;
                     GrafikVorn = true;
                 }
                 finally { _laedtGrafik = false; }
