@@ -29,7 +29,7 @@ public class UebersetzungTests
             string.Concat(Regex.Matches(zeichenketten, Zeichenkette).Select(m => Regex.Unescape(m.Value[1..^1])));
 
         var saetze = new HashSet<string>();
-        foreach (var datei in new[] { "001_ATEMcontrolKern/src", "002_ATEMcontrolApp/src" }
+        foreach (var datei in new[] { "ATEMcontrol.Kern/src", "ATEMcontrol.App/src" }
                      .SelectMany(d => Directory.EnumerateFiles(Path.Combine(wurzel.FullName, d), "*.cs", SearchOption.AllDirectories)))
         {
             var text = Regex.Replace(File.ReadAllText(datei), @"(?m)^\s*//.*$", "");
@@ -37,13 +37,13 @@ public class UebersetzungTests
                 saetze.UnionWith(Regex.Matches(text, muster).SelectMany(m => m.Groups.Values.Skip(1))
                     .Where(g => g.Success).Select(g => Wert(g.Value)));
         }
-        foreach (var datei in Directory.EnumerateFiles(Path.Combine(wurzel.FullName, "002_ATEMcontrolApp/src"), "*.axaml", SearchOption.AllDirectories))
+        foreach (var datei in Directory.EnumerateFiles(Path.Combine(wurzel.FullName, "ATEMcontrol.App/src"), "*.axaml", SearchOption.AllDirectories))
             saetze.UnionWith(Regex.Matches(File.ReadAllText(datei), @"\{(?:\w+:)?Satz\s+(?:'([^']*)'|([^'{}]+?))\s*\}")
                 .Select(m => System.Net.WebUtility.HtmlDecode(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)));
         // Zur Laufzeit durch L: die Zustände der Verbindung und die Kapitel der SuperSource-Vorlagen.
-        saetze.UnionWith(Regex.Matches(Lies("001_ATEMcontrolKern/src/Modelle/SwitcherConnectionState.cs"), @"=>\s*(" + Zeichenkette + ")")
+        saetze.UnionWith(Regex.Matches(Lies("ATEMcontrol.Kern/src/Modelle/SwitcherConnectionState.cs"), @"=>\s*(" + Zeichenkette + ")")
             .Select(m => Wert(m.Groups[1].Value)));
-        saetze.UnionWith(JsonDocument.Parse(Lies("001_ATEMcontrolKern/src/SuperSource/presets.json")).RootElement
+        saetze.UnionWith(JsonDocument.Parse(Lies("ATEMcontrol.Kern/src/SuperSource/presets.json")).RootElement
             .GetProperty("packs").EnumerateArray().SelectMany(p => p.GetProperty("chapters").EnumerateArray())
             .Select(k => k.TryGetProperty("title", out var t) ? t.GetString() : null).OfType<string>());
 
