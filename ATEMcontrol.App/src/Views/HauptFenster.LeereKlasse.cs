@@ -5,7 +5,7 @@ namespace ATEMcontrol.App.Views
   /// <summary>
   /// Code-behind for the main window; the tile layout and bindings live in the XAML markup.
   /// </summary>
-  public class HauptFenster : Window
+  public partial class HauptFenster : Window
   {
   }
 }
